@@ -113,7 +113,7 @@ public sealed partial class MainView : UserControl
         row.AddHandler(DragDrop.DropEvent, (_, e) =>
         {
             // Drops without a note id are ignored and stay unhandled, so they keep bubbling.
-            if (e.Data.Get("visenotes/note") is not string id) return;
+            if (e.DataTransfer.TryGetValue(DataFormat.CreateInProcessFormat<string>("visenotes/note")) is not string id) return;
             var dragged = _store.Find(id);
             if (dragged is null) return;
             // The drop is marked handled only once the note has actually been found.
@@ -182,7 +182,7 @@ public sealed partial class MainView : UserControl
                 _notebook = path + _notebook[notebook.Length..];
             // re-show the open note under its new path
             if (_current is not null) _current = _store.Find(_current.Id);
-            if (_current is not null) OpenNote(_current, focus: true);
+            if (_current is not null) OpenNote(_current, startEditing: true);
             RebuildSidebar(); RefreshList();
         });
     }

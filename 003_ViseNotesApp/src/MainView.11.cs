@@ -52,7 +52,7 @@ public sealed partial class MainView : UserControl
             var insets = top.InsetsManager;
             if (insets is not null)
             {
-                insets.DisplayEdgeToEdge = true;
+                insets.DisplayEdgeToEdgePreference = true;
                 insets.SystemBarColor = Palette.Current.Bg1; // blendet die Statusleiste spaltenfrei ein
                 // Insets are reapplied whenever the safe area or the on-screen keyboard changes.
                 insets.SafeAreaChanged += (_, _) => ApplyMobileInsets();
@@ -158,7 +158,7 @@ public sealed partial class MainView : UserControl
     }
 
     /// <summary>Fälligkeits-Gruppe einer Aufgabe (Rang, Anzeige-Titel, ein Farb-Schlüssel für den Punkt)</summary>
-    private static (int Rank, string Title, string Key) GroupOf(TaskItem t, DateTime now)
+    private static (int Order, string Label, string Tint) GroupOf(TaskItem t, DateTime now)
     {
         // The order of checks matters. A done task is always "Erledigt" whatever its date, and an
         // undated open task is always "Ohne Datum".
@@ -214,7 +214,7 @@ public sealed partial class MainView : UserControl
         {
             BaseSize = 14.5,
             OpenLink = u => Services.Platform.Current.OpenUrl(u),
-            OpenWikiLink = OpenWikiLink,
+            OpenWikiLink = title => OpenWikiAsync(title),
             OpenTag = SelectTag,
             Source = TaskScanner.CleanText(t.Text).Length == 0 ? "*(leer)*" : TaskScanner.CleanText(t.Text)
         };
@@ -228,13 +228,20 @@ public sealed partial class MainView : UserControl
 
         // Fälligkeit, Priorität, Herkunfts-Notiz
         var meta = new WrapPanel();
+        void MetaLabel(MaterialIconKind icon, string label, string key)
+        {
+            var item = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Margin = new Thickness(0, 0, 12, 0) };
+            item.Children.Add(UiKit.Icon(icon, 13).With(i => i.Bind(TemplatedControl.ForegroundProperty, i.GetResourceObservable(key))));
+            item.Children.Add(new TextBlock { Text = label, FontSize = 12 }.With(t => t.Bind(TextBlock.ForegroundProperty, t.GetResourceObservable(key))));
+            meta.Children.Add(item);
+        }
         if (t.Due is { } due)
         {
             MetaLabel(MaterialIconKind.CalendarClockOutline,
                 MarkdownView.FormatDate(due.ToString(t.HasTime ? "yyyy-MM-dd HH:mm" : "yyyy-MM-dd")),
                 t.IsOverdue(DateTime.Now) ? "Danger" : t.IsToday(DateTime.Now) ? "Warning" : "Accent");
         }
-        if (t.Priority == TaskPriority.Urgent)
+        if (t.Priority == TaskPriority.High)
             MetaLabel(MaterialIconKind.ExclamationThick, "wichtig", "Danger");
         else if (t.Priority == TaskPriority.Medium)
             MetaLabel(MaterialIconKind.AlertOutline, "mittel", "Warning");
@@ -246,7 +253,7 @@ public sealed partial class MainView : UserControl
         var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         actions.Children.Add(UiKit.Tool(MaterialIconKind.CalendarMonthOutline, "Fälligkeit ändern",
             () => _ = TaskDueDialogAsync(t)));
-        actions.Children.Add(UiKit.Tool(MaterialIconKind.LaunchOutline, "In der Notiz öffnen",
+        actions.Children.Add(UiKit.Tool(MaterialIconKind.OpenInNew, "In der Notiz öffnen",
             () =>
             {
                 OpenNote(t.Note);
@@ -284,7 +291,7 @@ public sealed partial class MainView : UserControl
         if (Try("Speichern", () => _store.Save(t.Note)))
         {
             // Reopens the open note so the editor shows the new body, keeping the scroll position.
-            if (ReferenceEquals(t.Note, _current)) OpenNote(t.Note, keepScroll: true);
+            if (ReferenceEquals(t.Note, _current)) OpenNote(t.Note, keepPage: true);
             if (done) Dialogs.Toast("Erledigt ✓");
         }
     }
@@ -299,7 +306,7 @@ public sealed partial class MainView : UserControl
         // With Remove set, null is passed so the due date is cleared rather than changed.
         t.Note.Body = TaskScanner.SetDue(t.Note.Body, t.Line, picked.Remove ? null : picked.When, picked.WithTime);
         if (Try("Speichern", () => _store.Save(t.Note)) && ReferenceEquals(t.Note, _current))
-            OpenNote(t.Note, keepScroll: true);
+            OpenNote(t.Note, keepPage: true);
     }
 
     private sealed partial record DatePick(DateTime When, bool WithTime, bool Remove);
@@ -336,7 +343,7 @@ public sealed partial class MainView : UserControl
             if (ReferenceEquals(inbox, _current)) SaveNow();
             inbox.Body = TaskScanner.Append(inbox.Body, text);
             _store.Save(inbox);
-            if (ReferenceEquals(inbox, _current)) OpenNote(inbox, keepScroll: true);
+            if (ReferenceEquals(inbox, _current)) OpenNote(inbox, keepPage: true);
 
             // Reached only after both saves succeed. On an exception the typed text stays in the
             // box.

@@ -76,7 +76,7 @@ public sealed partial class MainView
             }
             col.Children.Add(chips);
         }
-        if (await Dialogs.ShowAsync("Schlagwörter", col, new[] { "Übernehmen", "Abbrechen" }, accent: 0, cancel: 1, icon: Material.Icons.MaterialIconKind.Tag) != 0) return;
+        if (await Dialogs.ShowAsync("Schlagwörter", col, new[] { "Übernehmen", "Abbrechen" }, primary: 0, cancel: 1, icon: Material.Icons.MaterialIconKind.Tag) != 0) return;
         if (ReferenceEquals(n, _current)) SaveNow();
         // Tags are trimmed, spaces become hyphens and empty entries are dropped, e.g. " Projekt
         // Alpha " becomes "Projekt-Alpha".
@@ -107,7 +107,7 @@ public sealed partial class MainView
             btn.Click += (_, _) => { chosen = key; Dialogs.CancelTop(); };
             col.Children.Add(btn);
         }
-        await Dialogs.ShowAsync("Farbe", col, new[] { "Schließen" }, accent: -1, cancel: 0, icon: Material.Icons.MaterialIconKind.Palette, maxWidth: 380);
+        await Dialogs.ShowAsync("Farbe", col, new[] { "Schließen" }, primary: -1, cancel: 0, icon: Material.Icons.MaterialIconKind.Palette, width: 380);
         // Closing without a pick, or picking the colour the note already has, saves nothing.
         if (chosen == null || chosen == n.Color) return;
         if (ReferenceEquals(n, _current)) SaveNow();
@@ -200,7 +200,7 @@ public sealed partial class MainView
         var url = new TextBox { Text = sel.StartsWith("http") ? sel : "https://", Watermark = "Adresse" };
         Avalonia.Input.TextInput.TextInputOptions.SetContentType(url, Avalonia.Input.TextInput.TextInputContentType.Url);
         col.Children.Add(text); col.Children.Add(url);
-        if (await Dialogs.ShowAsync("Link einfügen", col, new[] { "Einfügen", "Abbrechen" }, accent: 0, cancel: 1, icon: Material.Icons.MaterialIconKind.Link) != 0) return;
+        if (await Dialogs.ShowAsync("Link einfügen", col, new[] { "Einfügen", "Abbrechen" }, primary: 0, cancel: 1, icon: Material.Icons.MaterialIconKind.Link) != 0) return;
         string u = (url.Text ?? "").Trim();
         if (u.Length == 0 || u == "https://") return;
         if (!u.Contains("://") && !u.StartsWith("mailto:")) u = (u.Contains('@') ? "mailto:" : "https://") + u;
@@ -228,7 +228,7 @@ public sealed partial class MainView
         var col = new StackPanel { Spacing = 8 };
         col.Children.Add(search); col.Children.Add(list);
         list.DoubleTapped += (_, _) => Dialogs.AcceptTop();
-        if (await Dialogs.ShowAsync("Verweis auf Notiz", col, new[] { "Einfügen", "Abbrechen" }, accent: 0, cancel: 1, icon: Material.Icons.MaterialIconKind.LinkVariant) != 0) return;
+        if (await Dialogs.ShowAsync("Verweis auf Notiz", col, new[] { "Einfügen", "Abbrechen" }, primary: 0, cancel: 1, icon: Material.Icons.MaterialIconKind.LinkVariant) != 0) return;
         // With no row selected, the typed search text becomes the link target, so a note missing
         // from the list can still be referenced.
         string target = list.SelectedItem as string ?? (search.Text ?? "").Trim();

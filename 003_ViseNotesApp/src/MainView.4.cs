@@ -8,7 +8,6 @@ using Material.Icons;
 using Peldevio.Ui;
 using ViseNotes.App.Services;
 using ViseNotes.App.Views;
-using ViseNotes.Core.Backup;
 using ViseNotes.Core.Markdown;
 using ViseNotes.Core.Model;
 using ViseNotes.Core.Updates;

@@ -90,7 +90,7 @@ public sealed partial class MainView : UserControl
                 reminder.Bind(TemplatedControl.ForegroundProperty, reminder.GetResourceObservable("Warning"));
             right.Children.Add(reminder);
 
-            right.Children.Add(UiKit.Tool(MaterialIconKind.ExportVariant, "Exportieren und teilen", () => ExportDialogAsync(n), null, false));
+            right.Children.Add(UiKit.Tool(MaterialIconKind.ExportVariant, "Exportieren und teilen", () => ExportMenuAsync(), null, false));
             right.Children.Add(MoreButton(n));
         }
         Grid.SetColumn(right, 2);
@@ -233,9 +233,9 @@ public sealed partial class MainView : UserControl
         Add(MaterialIconKind.FormatIndentDecrease, "Ausrücken (Umschalt+Tab)", OutdentLines);
         Add(MaterialIconKind.FormatQuoteClose, "Zitat", ToggleQuote);
         bar.Children.Add(UiKit.VSep());
-        Add(MaterialIconKind.Link, "Link (Strg+K)", InsertLink);
-        Add(MaterialIconKind.NoteTextOutline, "Verweis auf Notiz [[…]]", InsertNoteLink);
-        Add(MaterialIconKind.ImageOutline, "Bild einfügen", InsertImage);
+        Add(MaterialIconKind.Link, "Link (Strg+K)", () => InsertLinkAsync());
+        Add(MaterialIconKind.NoteTextOutline, "Verweis auf Notiz [[…]]", () => InsertNoteLinkAsync());
+        Add(MaterialIconKind.ImageOutline, "Bild einfügen", () => PickAndAttachAsync());
         Add(MaterialIconKind.Table, "Tabelle", InsertTable);
         Add(MaterialIconKind.CodeBraces, "Code-Block", InsertCodeBlock);
         Add(MaterialIconKind.Minus, "Trennlinie", InsertRule);

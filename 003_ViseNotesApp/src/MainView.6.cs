@@ -50,7 +50,7 @@ public sealed partial class MainView : UserControl
                 n.Body = NoteCrypto.Encrypt(text, _unlocked[n.Id]);
             }
             else n.Body = text;
-            _store.Save(n, notifyChanged: true);
+            _store.Save(n, touch: true);
             // _dirty is cleared only after the store save succeeds. On an exception it stays set,
             // so a later save tries again.
             _dirty = false;
@@ -82,7 +82,7 @@ public sealed partial class MainView : UserControl
 
     private void UpdatePreview()
     {
-        if (_current == null || _mode == EditMode.Write) return;
+        if (_current == null || _mode == EditMode.Edit) return;
         _preview.Source = _editor.Text ?? "";
         UpdateBacklinks();
     }
@@ -286,8 +286,8 @@ public sealed partial class MainView : UserControl
             if (_section == Section.Pinned) n.Pinned = true;
             _store.Save(n, true);
             if (_section is Section.Pinned or Section.Archive or Section.Trash) SelectSection(Section.All);
-            OpenNote(n, keepFocusInList: false, focusEditor: true);
-            if (_mode == EditMode.Read) SetMode(_layout == Layout.Narrow ? EditMode.Write : EditMode.Split);
+            OpenNote(n, startEditing: true);
+            if (_mode == EditMode.Read) SetMode(_layout == Layout.Narrow ? EditMode.Edit : EditMode.Split);
             // Focus is posted at Background priority so it runs after OpenNote has switched the
             // editor. An empty title focuses the title box; otherwise the caret goes to the end of
             // the body.
@@ -353,7 +353,7 @@ public sealed partial class MainView : UserControl
                         "## Heute wichtig\n\n" + string.Concat(open.Select(t => $"- [ ] {t.Text}\n")) + "- [ ] \n");
             }
             _store.Save(n, true);
-            OpenNote(n, focusEditor: true);
+            OpenNote(n, startEditing: true);
         }
         catch (Exception ex) { ShowError("Die Tagesnotiz konnte nicht angelegt werden.\n\n" + ex.Message); }
     }
@@ -368,7 +368,7 @@ public sealed partial class MainView : UserControl
         string nb = _current?.Notebook ?? "";
         var m = new Note { Title = title, Notebook = nb };
         _store.Save(m, true);
-        OpenNote(m, focusEditor: true);
+        OpenNote(m, startEditing: true);
     }
 
     private void TogglePin(Note n)

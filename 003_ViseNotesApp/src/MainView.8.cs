@@ -16,7 +16,6 @@ using ViseNotes.App.Services;
 using ViseNotes.App.Views;
 using ViseNotes.Core.Markdown;
 using ViseNotes.Core.Model;
-using ViseNotes.Core.Static;
 
 namespace ViseNotes.App
 {

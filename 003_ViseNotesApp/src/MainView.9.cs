@@ -96,7 +96,7 @@ public sealed partial class MainView : UserControl
         scroll.Children.Add(Nav(MaterialIconKind.Note, "Alle Notizen", _store.Notes.Count(n => !n.Archived), _section == Section.All && _page != Page.Tasks, () => SelectSection(Section.All)));
         scroll.Children.Add(Nav(MaterialIconKind.Pin, "Angeheftet", _store.Notes.Count(n => n.Pinned && !n.Archived), _section == Section.Pinned && _page != Page.Tasks, () => SelectSection(Section.Pinned)));
         scroll.Children.Add(Nav(MaterialIconKind.CheckboxMarkedOutline, "Aufgaben", open, _page == Page.Tasks, () => { CloseDrawer(); ShowPage(Page.Tasks); }, overdue > 0 ? "Danger" : null));
-        scroll.Children.Add(Nav(MaterialIconKind.CalendarTodayOutline, "Tagesnotiz", -1, false, () => { CloseDrawer(); _ = OpenDailyNote(); }));
+        scroll.Children.Add(Nav(MaterialIconKind.CalendarTodayOutline, "Tagesnotiz", -1, false, () => { CloseDrawer(); OpenDailyNote(); }));
         scroll.Children.Add(Nav(MaterialIconKind.BellOutline, "Erinnerungen", reminders, _section == Section.Reminders && _page != Page.Tasks, () => SelectSection(Section.Reminders)));
         scroll.Children.Add(Nav(MaterialIconKind.Archive, "Archiv", _store.Notes.Count(n => n.Archived), _section == Section.Archive && _page != Page.Tasks, () => SelectSection(Section.Archive)));
         scroll.Children.Add(Nav(MaterialIconKind.Trash, "Papierkorb", _store.Trash.Count, _section == Section.Trash && _page != Page.Tasks, () => SelectSection(Section.Trash)));

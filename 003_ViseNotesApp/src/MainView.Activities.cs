@@ -68,11 +68,11 @@ public sealed partial class MainView
             switch (kind)
             {
                 case "pdf":
-                    await File.WriteAllBytesAsync(tmp, await PdfExport.ExportAsync(title, body, src => ExportImagePath(note, src)));
+                    await File.WriteAllBytesAsync(tmp, await PdfExport.ExportAsync(title, body, src => _store.ResolveLocal(note, src)));
                     break;
                 case "docx":
                     await using (var stream = File.Create(tmp))
-                        DocxExport.Write(stream, title, body, src => ExportImageWithSize(note, src));
+                        DocxExport.Write(stream, title, body, src => LoadImageWithSize(note, src));
                     break;
                 case "html":
                     await File.WriteAllTextAsync(tmp, HtmlExport.Render(title, body, src => ExportImageBytes(note, src)), new UTF8Encoding(false));

@@ -9,10 +9,9 @@ using Avalonia.Threading;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using Peldevio.Ui;
-using ViseNotes.Core.Bucket;
-using ViseNotes.Core.Editor;
 using ViseNotes.Core.Model;
 using ViseNotes.Core.Search;
+using ViseNotes.Core.Tasks;
 using ViseNotes.App.Services;
 
 namespace ViseNotes.App;
@@ -22,8 +21,8 @@ public sealed partial class MainView
     private void RebuildListHeader()
     {
         EnsureListPane();
-        var bar = new Grid { ColumnDefinitions = new("Auto,*,Auto"), Margin = new(_layout == Layout.Desktop ? 16 : 8, 12, 8, 10) };
-        if (_layout != Layout.Desktop)
+        var bar = new Grid { ColumnDefinitions = new("Auto,*,Auto"), Margin = new(_layout == Layout.Wide ? 16 : 8, 12, 8, 10) };
+        if (_layout != Layout.Wide)
         {
             var drawer = UiKit.Tool(MaterialIconKind.Menu, "Notizbücher und Bereiche", OpenDrawer);
             drawer.Margin = new(0, 0, 6, 0);
@@ -65,7 +64,7 @@ public sealed partial class MainView
         compact.Click += (_, _) =>
         {
             _settings.CompactList = !_settings.CompactList;
-            _ = Services.Vault.SaveSettingsAsync();
+            _settings.Save();
             // The header is rebuilt before the list because rebuilding creates a new, empty count
             // label that RefreshList then fills. The rebuild also redraws the menu checks.
             RebuildListHeader();
@@ -79,7 +78,7 @@ public sealed partial class MainView
             item.Click += (_, _) =>
             {
                 _settings.Sort = value;
-                _ = Services.Vault.SaveSettingsAsync();
+                _settings.Save();
                 RebuildListHeader();
                 RefreshList();
             };
@@ -146,7 +145,11 @@ public sealed partial class MainView
         }
         // Snippets exist only for search hits. Other rows get an empty snippet, so their card
         // shows no preview line.
-        var rows = ordered.Select(n => new NoteRow(n, snippets.TryGetValue(n.Id, out var s) ? s : "")).ToList();
+        var rows = ordered.Select(n =>
+        {
+            var tasks = TaskScanner.Scan(n);
+            return new NoteRow(n, snippets.TryGetValue(n.Id, out var s) ? s : "", tasks.Count(t => t.Done), tasks.Count);
+        }).ToList();
         // _selectingInList is true only while the items and selection are replaced here.
         _selectingInList = true;
         _list.ItemsSource = rows;
@@ -195,7 +198,7 @@ public sealed partial class MainView
 
     internal static Color? NoteColor(string key)
     {
-        var hex = NoteColors.FirstOrDefault(c => c.Key == key).Hex;
+        var hex = NoteColors.FirstOrDefault(c => c.Value == key).Hex;
         // Returns null when no hex is found for the key, so the stripe gets no background.
         // Color.Parse throws on a malformed hex.
         return !string.IsNullOrEmpty(hex) ? Color.Parse(hex) : null;
@@ -235,8 +238,8 @@ public sealed partial class MainView
         void AddMeta(string text1, MaterialIconKind? icon, string colorKey)
         {
             var col = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, Margin = new(0, 0, 9, 0) };
-            if (icon is not null) col.Children.Add(UiKit.Icon(icon.Value, 11).Bind(MaterialIcon.ForegroundProperty, App.Res(colorKey)));
-            col.Children.Add(new TextBlock { Text = text1, FontSize = 11.5 }.Bind(TextBlock.ForegroundProperty, App.Res(colorKey)));
+            if (icon is not null) col.Children.Add(UiKit.Icon(icon.Value, 11).With(i => i.Bind(MaterialIcon.ForegroundProperty, i.GetResourceObservable(colorKey))));
+            col.Children.Add(new TextBlock { Text = text1, FontSize = 11.5 }.With(t => t.Bind(TextBlock.ForegroundProperty, t.GetResourceObservable(colorKey))));
             meta.Children.Add(col);
         }
         AddMeta(_section == Section.Reminders && n.Reminder is { } r ? r.ToString("ddd dd.MM. HH:mm", CultureInfo.GetCultureInfo("de-DE")) : Relative(n.Updated), _section == Section.Reminders ? MaterialIconKind.BellOutline : null, "TextMute");
@@ -254,7 +257,7 @@ public sealed partial class MainView
         var card = new Border { Child = grid, CornerRadius = new(10), Background = Brushes.Transparent, ContextMenu = NoteMenu(n) };
         // On mobile a long press opens the note sheet instead of a drag. The context menu stays
         // attached either way.
-        if (_mobile) card.Holding += (_, e) => { e.Handled = true; _ = Dispatcher.UIThread.InvokeAsync(() => Sheets.NoteMenu(this, n)); };
+        if (_mobile) card.Holding += (_, e) => { e.Handled = true; _ = Dispatcher.UIThread.InvokeAsync(() => NoteMenu(n).Open(card)); };
         else AttachDrag(card, n);
         return card;
     }
@@ -262,10 +265,14 @@ public sealed partial class MainView
     private static void AttachDrag(Control card, Note n)
     {
         Point? start = null;
+        PointerPressedEventArgs? pressed = null;
         card.PointerPressed += (_, e) =>
         {
             if (e.GetCurrentPoint(card).Properties.IsLeftButtonPressed)
+            {
                 start = e.GetPosition(card);
+                pressed = e;
+            }
         };
         card.PointerReleased += (_, _) => start = null;
         card.PointerMoved += async (_, e) =>
@@ -280,10 +287,10 @@ public sealed partial class MainView
                 return;
             // Cleared before the drag so one press starts at most one drag.
             start = null;
-            var data = new DataObject();
+            var data = new DataTransfer();
             // Drop targets must read the note Id under this same format key.
-            data.Set("visenotes/note", n.Id);
-            await DragDrop.DoDragDrop(e, data, DragDropEffects.Move);
+            data.Add(DataTransferItem.Create(DataFormat.CreateInProcessFormat<string>("visenotes/note"), n.Id));
+            await DragDrop.DoDragDropAsync(pressed!, data, DragDropEffects.Move);
         };
     }
 

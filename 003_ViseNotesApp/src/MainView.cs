@@ -256,7 +256,7 @@ public sealed partial class MainView : UserControl
 
     private async void OnDrop(object? sender, DragEventArgs e)
     {
-        var files = e.Data.GetFiles()?.ToList();
+        var files = e.DataTransfer.TryGetFiles()?.ToList();
         if (files == null || files.Count == 0) { return; }
         var images = files.Where(f => IsImage(f.Name)).ToList();
         // Every file that is not an image by extension goes to the text import.
@@ -331,8 +331,6 @@ public sealed partial class MainView : UserControl
         // "3. Feb. 2023".
         return t.Year == DateTime.Now.Year ? t.ToString("d. MMM", de) : t.ToString("d. MMM yyyy", de);
     }
-
-    private sealed record DatePick(DateTime Value, bool WithTime, bool Remove);
 
     private async Task<DatePick?> PickDateTimeAsync(string title, DateTime? initial, bool initialWithTime, bool allowRemove, bool requireTime = false)
     {

@@ -28,7 +28,7 @@ public static class PdfExport
         // Usable height per page: 1122.5 − 2·68 − 28 = 958.5 px, with the footer strip kept free.
         var limit = PageH - 2 * Margin - Footer;
 
-        var doc = new MarkdownView(pdf: true)
+        var doc = new MarkdownView(print: true)
         {
             BaseSize = 14.5, ResolveImage = resolveImage, Width = contentW,
             Source = "# " + title.Replace("\n", " ") + "\n\n" + markdown,

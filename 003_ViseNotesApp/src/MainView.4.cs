@@ -164,9 +164,9 @@ public sealed partial class MainView : UserControl
 
         _titleBox.TextChanged += (_, _) =>
         {
-            // Ignores title changes while a note is loading or when no note is open, so they are
-            // not marked as edits.
-            if (_loading || _current is null) return;
+            // Ignores title changes while a note is loading, when no note is open, or when the text
+            // is still the note's title (the event arrives after OpenNote filled it in).
+            if (_loading || _current is null || _titleBox.Text == _current.Title) return;
             MarkDirty();
             TitleChanged?.Invoke(this, _titleBox.Text ?? "");
         };

@@ -406,8 +406,9 @@ public sealed partial class MainView : UserControl
                 _mode = EditMode.Read;
         }
 
-        // OnEditorChanged returns while _loading is set, so filling the title and editor for a
-        // newly opened note is not taken as an edit. _dirty is then reset afterwards.
+        // Filling the title and editor for a newly opened note is not taken as an edit: the text
+        // events arrive later and find the loaded title and _lastText unchanged. _dirty is reset
+        // afterwards.
         _loading = true;
         _titleBox.Text = n.Title;
         // An encrypted note never puts its stored body into the editor. It shows the decrypted
@@ -491,7 +492,9 @@ public sealed partial class MainView : UserControl
 
     private void OnEditorChanged()
     {
-        if (_loading || _current == null)
+        // TextChanged arrives after the text was set, so text that still equals _lastText is the
+        // loaded note itself, not an edit.
+        if (_loading || _current == null || (_editor.Text ?? "") == _lastText)
             return;
         // ContinueList compares against the previous text. If it inserts a list marker itself, the
         // baseline is taken again so the insertion is not treated as a fresh user edit.

@@ -1,0 +1,219 @@
+using System.Text.RegularExpressions;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using ViseNotes.App.Services;
+using ViseNotes.Core.Crypto;
+
+namespace ViseNotes.Tests;
+
+/// <summary>The app's jobs through MainView, as a user does them.</summary>
+public sealed class AppTests
+{
+    private static string Note(string title, string body, string extra = "") =>
+        $"---\nid: {Guid.NewGuid().ToString("N")[..12]}\ntitle: {title}\ncreated: 2026-01-01T10:00:00\nupdated: 2026-01-01T10:00:00\n{extra}---\n{body}";
+
+    [AvaloniaFact]
+    public void New_note_is_typed_and_saved_with_front_matter()
+    {
+        var ui = new Ui();
+        ui.Key(PhysicalKey.N, RawInputModifiers.Control);
+        ui.Type("Einkauf");
+        ui.Key(PhysicalKey.Enter);
+        ui.Type("- [ ] Milch");
+        ui.Key(PhysicalKey.S, RawInputModifiers.Control);
+
+        var file = ui.Read("Einkauf.md");
+        Assert.Matches(@"^---\nid: [0-9a-f]{12}\ntitle: Einkauf\ncreated: ", file);
+        Assert.EndsWith("---\n- [ ] Milch\n", file);
+        Assert.Contains(ui.All<ListBoxItem>(), i => i.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "0/1"));
+    }
+
+    [AvaloniaFact]
+    public void Task_is_ticked_in_the_preview_and_in_the_task_page()
+    {
+        var ui = new Ui(lib => Ui.Seed(lib, "Liste.md", Note("Liste", "- [ ] Eins\n- [ ] Zwei @2020-01-01\n")));
+        ui.Click(ui.Card("Liste"));
+        ui.Click(ui.All<Border>().First(b => ToolTip.GetTip(b) as string == "Erledigt"));
+        Assert.Contains("- [x] Eins\n- [ ] Zwei", ui.Read("Liste.md"));
+
+        ui.Click("Aufgaben");
+        Assert.True(ui.Shows("ÜBERFÄLLIG"));
+        ui.Click(ui.All<CheckBox>().Single(c => c.IsChecked == false));
+        Assert.Contains("- [x] Eins\n- [x] Zwei", ui.Read("Liste.md"));
+    }
+
+    [AvaloniaFact]
+    public void Quick_task_with_a_german_date_lands_in_the_inbox_note()
+    {
+        var ui = new Ui();
+        ui.Click("Aufgaben");
+        ui.Click(ui.All<TextBox>().Single(t => t.Text is null or ""));
+        ui.Type("Zahnarzt morgen um 9");
+        ui.Key(PhysicalKey.Enter);
+
+        var due = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
+        Assert.Contains($"- [ ] Zahnarzt @{due} 09:00\n", ui.Read("Aufgaben-Eingang.md"));
+        Assert.True(ui.Shows("MORGEN"));
+    }
+
+    [AvaloniaFact]
+    public async Task Search_filters_by_words_tags_and_exclusions()
+    {
+        var ui = new Ui(lib =>
+        {
+            Ui.Seed(lib, "a.md", Note("Grüne Äpfel", "vom Markt", "tags: [Haushalt]\n"));
+            Ui.Seed(lib, "b.md", Note("Birnen", "und Äpfel", "tags: [Haushalt]\n"));
+            Ui.Seed(lib, "c.md", Note("Logo", "Äpfel im Logo"));
+        });
+        ui.Click(ui.All<TextBox>().First(t => t.Watermark?.StartsWith("Suchen") == true));
+        ui.Type("apfel #haushalt -birnen");
+        await ui.Wait(500);
+        var titles = ui.All<ListBoxItem>().Select(i => i.GetVisualDescendants().OfType<TextBlock>().First().Text).ToList();
+        Assert.Equal(new[] { "Grüne Äpfel" }, titles);
+        Assert.True(ui.Shows("1 Treffer für „apfel #haushalt -birnen“"));
+    }
+
+    [AvaloniaFact]
+    public void Note_goes_to_the_trash_comes_back_and_the_trash_is_emptied()
+    {
+        var ui = new Ui(lib => Ui.Seed(lib, "Alt.md", Note("Alt", "weg damit")));
+        ui.Click(ui.Card("Alt"));
+        ui.Menu(ui.Button("Weitere Aktionen"), "In den Papierkorb");
+        Assert.True(File.Exists(Path.Combine(ui.Library, ".papierkorb", "Alt.md")));
+
+        ui.Click("Papierkorb");
+        ui.Click(ui.Card("Alt"));
+        ui.Click("Wiederherstellen");
+        Assert.True(File.Exists(Path.Combine(ui.Library, "Alt.md")));
+
+        ui.Click("Alle Notizen");
+        ui.Menu(ui.Card("Alt").GetVisualDescendants().OfType<Border>().First(b => b.ContextMenu != null), "In den Papierkorb");
+        ui.Click("Papierkorb");
+        ui.Click("Papierkorb leeren");
+        ui.Click("Leeren");
+        Assert.Empty(Directory.GetFiles(ui.Library, "*.md", SearchOption.AllDirectories));
+    }
+
+    [AvaloniaFact]
+    public void Notebook_is_created_renamed_and_deleted()
+    {
+        var ui = new Ui();
+        ui.Click("Neues Notizbuch");
+        ui.Click("Anlegen");
+        Assert.True(ui.Shows("Bitte einen Namen eingeben."));
+        ui.Click(ui.All<TextBox>().Last());
+        ui.Type("Kunden");
+        ui.Click("Anlegen");
+        Assert.True(Directory.Exists(Path.Combine(ui.Library, "Kunden")));
+
+        ui.Menu(ui.Button("Kunden"), "Umbenennen …");
+        ui.Key(PhysicalKey.A, RawInputModifiers.Control);
+        ui.Type("Partner");
+        ui.Click("Umbenennen");
+        Assert.True(Directory.Exists(Path.Combine(ui.Library, "Partner")));
+        Assert.False(Directory.Exists(Path.Combine(ui.Library, "Kunden")));
+
+        ui.Menu(ui.Button("Partner"), "Löschen …");
+        ui.Click("Löschen");
+        Assert.False(Directory.Exists(Path.Combine(ui.Library, "Partner")));
+    }
+
+    [AvaloniaFact]
+    public void Encrypted_note_is_locked_after_a_restart_and_unlocks_only_with_its_password()
+    {
+        var ui = new Ui(lib => Ui.Seed(lib, "Geheim.md", Note("Geheim", "Die PIN ist 1234\n")));
+        ui.Click(ui.Card("Geheim"));
+        ui.Menu(ui.Button("Weitere Aktionen"), "Mit Kennwort verschlüsseln …");
+        var boxes = ui.All<TextBox>().Where(t => t.PasswordChar == '•').ToList();
+        ui.Click(boxes[0]); ui.Type("geheim123");
+        ui.Click(boxes[1]); ui.Type("geheim123");
+        ui.Click("Verschlüsseln");
+        var stored = ui.Read("Geheim.md");
+        Assert.DoesNotContain("1234", stored);
+        Assert.Contains(NoteCrypto.Prefix, stored);
+
+        // Restart: a new view on the same library.
+        var again = new Ui(lib => File.Copy(Path.Combine(ui.Library, "Geheim.md"), Path.Combine(lib, "Geheim.md")));
+        again.Click(again.Card("Geheim"));
+        Assert.True(again.Shows("Diese Notiz ist verschlüsselt. Kennwort eingeben, um sie zu lesen."));
+        var pw = again.All<TextBox>().Single(t => t.PasswordChar == '•');
+        again.Click(pw); again.Type("falsch");
+        again.Click("Entsperren");
+        Assert.True(again.Shows("Das Kennwort stimmt nicht."));
+        again.Click(pw);
+        again.Key(PhysicalKey.A, RawInputModifiers.Control);
+        again.Type("geheim123");
+        again.Click("Entsperren");
+        Assert.Contains(again.All<TextBox>(), t => t.Text == "Die PIN ist 1234\n");
+    }
+
+    [AvaloniaFact]
+    public void Earlier_version_is_restored_from_the_history()
+    {
+        var ui = new Ui(lib => Ui.Seed(lib, "Plan.md", Note("Plan", "Fassung eins\n")));
+        ui.Click(ui.Card("Plan"));
+        var editor = ui.All<TextBox>().Single(t => t.Text == "Fassung eins\n");
+        ui.Click(editor);
+        ui.Key(PhysicalKey.A, RawInputModifiers.Control);
+        ui.Type("Fassung zwei");
+        ui.Key(PhysicalKey.S, RawInputModifiers.Control);
+        Assert.EndsWith("Fassung zwei\n", ui.Read("Plan.md"));
+
+        ui.Menu(ui.Button("Weitere Aktionen"), "Versionsverlauf …");
+        ui.Click("Diese Fassung wiederherstellen");
+        Assert.EndsWith("Fassung eins\n", ui.Read("Plan.md"));
+    }
+
+    [AvaloniaFact]
+    public void Daily_note_carries_open_tasks_over()
+    {
+        var ui = new Ui(lib => Ui.Seed(lib, "Tagebuch/2020-01-01.md",
+            Note("2020-01-01", "## Heute wichtig\n\n- [ ] Steuer\n- [x] Erledigt\n")));
+        ui.Key(PhysicalKey.T, RawInputModifiers.Control);
+        var today = ui.Read(Path.Combine("Tagebuch", DateTime.Today.ToString("yyyy-MM-dd") + ".md"));
+        Assert.Contains("## Heute wichtig\n\n- [ ] Steuer\n- [ ] \n", today);
+        Assert.DoesNotContain("Erledigt", today);
+    }
+
+    [AvaloniaFact]
+    public async Task Due_reminder_shows_its_banner()
+    {
+        var when = DateTime.Now.AddSeconds(2).ToString("yyyy-MM-dd'T'HH:mm:ss");
+        var ui = new Ui(lib => Ui.Seed(lib, "Oma.md", Note("Oma", "Oma anrufen\n", $"reminder: {when}\n")));
+        for (int i = 0; i < 30 && !ui.Shows("Oma anrufen"); i++) await ui.Wait(1000);
+        Assert.True(ui.Shows("Oma anrufen"));
+        ui.Click("Öffnen");
+        Assert.False(ui.Shows("Oma anrufen") && ui.All<Button>().Any(b => Avalonia.Automation.AutomationProperties.GetName(b) == "Öffnen"));
+    }
+
+    [AvaloniaFact]
+    public async Task Platform_heads_hand_in_shared_text_files_and_note_ids()
+    {
+        var ui = new Ui(lib => Ui.Seed(lib, "Ziel.md", "---\nid: 0123456789ab\ntitle: Ziel\n---\nHier\n"));
+        await ui.View.ImportSharedTextAsync("", "Geteilter Gedanke\nmit zweiter Zeile");
+        Assert.EndsWith("---\nGeteilter Gedanke\nmit zweiter Zeile\n", ui.Read("Geteilter Gedanke.md"));
+
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        await ui.View.ImportSharedFileAsync("Foto.png", png);
+        await ui.Wait(1500);
+        var note = ui.Read("Foto.md");
+        var link = Regex.Match(note, @"!\[Foto\]\((.+)\)").Groups[1].Value;
+        Assert.Equal(png, File.ReadAllBytes(Path.Combine(ui.Library, link)));
+
+        await ui.View.OpenNoteByIdAsync("0123456789ab");
+        Assert.Contains(ui.All<TextBox>(), t => t.Text == "Ziel");
+    }
+
+    [AvaloniaFact]
+    public async Task Pdf_export_page_count_follows_the_text_length()
+    {
+        static int Pages(byte[] pdf) => Regex.Matches(System.Text.Encoding.Latin1.GetString(pdf), @"/Type\s*/Page\b").Count;
+        var shortPdf = await PdfExport.ExportAsync("Kurz", "Ein Satz.", _ => null);
+        var longPdf = await PdfExport.ExportAsync("Lang", string.Join("\n\n", Enumerable.Range(1, 150).Select(i => $"Absatz {i} mit etwas Text, der eine Zeile füllt.")), _ => null);
+        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(shortPdf, 0, 4));
+        Assert.Equal(1, Pages(shortPdf));
+        Assert.InRange(Pages(longPdf), 3, 20);
+    }
+}

@@ -38,26 +38,22 @@ public static class UpdateServer
     /// <summary>The certificate's PEM file, to be trusted by the machine (see the README).</summary>
     public static string CertificateFile => Path.Combine(AppContext.BaseDirectory, "update-server.crt");
 
-    /// <summary>Builds the server; the caller starts and stops it.</summary>
-    public static WebApplication Start(string package, string version, string commit, int port, bool tamper = false)
+    /// <summary>Builds the server; the caller starts and stops it. <paramref name="signingKey"/>
+    /// replaces the key of update-signing.key.</summary>
+    public static WebApplication Start(string package, string version, string commit, int port, bool tamper = false, byte[]? signingKey = null)
     {
         var bytes = File.ReadAllBytes(package);
         var name = Path.GetFileName(package);
-        var catalogue = JsonSerializer.SerializeToUtf8Bytes(new
+        var sha256 = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+        var url = $"https://127.0.0.1:{port}/files/{Uri.EscapeDataString(name)}";
+        // One entry for each desktop head (WindowsPlatform, DesktopPlatform), both with this file.
+        object Entry(string program, string fileKey) => new
         {
-            programs = new[]
-            {
-                new
-                {
-                    name = "ViseNotes", version, commit, version_label = version, built_at = DateTimeOffset.Now.ToString("o"),
-                    files = new Dictionary<string, object>
-                    {
-                        ["exe"] = new { url = $"https://127.0.0.1:{port}/files/{Uri.EscapeDataString(name)}", sha256 = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), size = bytes.LongLength },
-                    },
-                },
-            },
-        });
-        var signature = Convert.ToBase64String(Sign(catalogue));
+            name = program, version, commit, version_label = version, built_at = DateTimeOffset.Now.ToString("o"),
+            files = new Dictionary<string, object> { [fileKey] = new { url, sha256, size = bytes.LongLength } },
+        };
+        var catalogue = JsonSerializer.SerializeToUtf8Bytes(new { programs = new[] { Entry("ViseNotes", "exe"), Entry("ViseNotes-Linux", "deb") } });
+        var signature = Convert.ToBase64String(Sign(catalogue, signingKey));
         if (tamper) bytes[^1] ^= 0xFF;
 
         var builder = WebApplication.CreateSlimBuilder();
@@ -70,9 +66,9 @@ public static class UpdateServer
         return app;
     }
 
-    private static byte[] Sign(byte[] data)
+    private static byte[] Sign(byte[] data, byte[]? key)
     {
-        var key = Convert.FromBase64String(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "update-signing.key")).Trim());
+        key ??= Convert.FromBase64String(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "update-signing.key")).Trim());
         var signer = new Ed25519Signer();
         signer.Init(true, new Ed25519PrivateKeyParameters(key, 0));
         signer.BlockUpdate(data, 0, data.Length);
@@ -80,7 +76,7 @@ public static class UpdateServer
     }
 
     /// <summary>A self-signed certificate for 127.0.0.1 and localhost, made once and kept beside the program.</summary>
-    private static X509Certificate2 Certificate()
+    public static X509Certificate2 Certificate()
     {
         var keyFile = Path.ChangeExtension(CertificateFile, ".key");
         if (File.Exists(CertificateFile) && File.Exists(keyFile))

@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input.Raw;
 using Avalonia.Input;
 using Avalonia.VisualTree;
 using ViseNotes.App.Services;
@@ -216,4 +218,21 @@ public sealed class AppTests
         Assert.Equal(1, Pages(shortPdf));
         Assert.InRange(Pages(longPdf), 3, 20);
     }
+
+    [AvaloniaFact]
+    public async Task Markdown_file_dropped_on_the_window_is_imported()
+    {
+        var ui = new Ui();
+        var file = Path.Combine(Directory.CreateTempSubdirectory("vn-drop-").FullName, "Rezept.md");
+        File.WriteAllText(file, "# Pfannkuchen\n\n- [ ] Mehl\n");
+        var item = await ui.Window.StorageProvider.TryGetFileFromPathAsync(new Uri(file));
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.CreateFile(item!));
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+            ui.Window.DragDrop(new Avalonia.Point(600, 400), step, data, DragDropEffects.Copy);
+        await ui.Wait();
+        Assert.Equal("# Pfannkuchen\n\n- [ ] Mehl\n", FrontMatterBody(ui.Read("Pfannkuchen.md")));
+    }
+
+    private static string FrontMatterBody(string text) => ViseNotes.Core.Model.FrontMatter.Parse(text).Body;
 }

@@ -244,6 +244,8 @@ public sealed partial class MainView : UserControl
         };
         box.Bind(Border.BackgroundProperty, box.GetResourceObservable("Bg2"));
         box.Bind(Border.BorderBrushProperty, box.GetResourceObservable("LineBright"));
+        // An open popup does not take on a new child, so it is closed first.
+        _wikiPopup.IsOpen = false;
         _wikiPopup.Child = box;
         _wikiPopup.PlacementRect = _editor.TextLayoutCaretRect();
         _wikiPopup.Placement = PlacementMode.Bottom;

@@ -120,6 +120,7 @@ public sealed partial class MainView : UserControl
         _root.Children.Add(_body);
         _root.Children.Add(_bottomNav);
         _root.Children.Add(_drawerLayer);
+        _root.Children.Add(_wikiPopup);
         _root.Children.Add(Dialogs);
         Content = _root;
 

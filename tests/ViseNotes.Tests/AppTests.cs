@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Raw;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using ViseNotes.App.Services;
 using ViseNotes.Core.Crypto;
@@ -232,6 +233,23 @@ public sealed class AppTests
             ui.Window.DragDrop(new Avalonia.Point(600, 400), step, data, DragDropEffects.Copy);
         await ui.Wait();
         Assert.Equal("# Pfannkuchen\n\n- [ ] Mehl\n", FrontMatterBody(ui.Read("Pfannkuchen.md")));
+    }
+
+    [AvaloniaFact]
+    public async Task Wiki_link_is_completed_from_the_suggestions_and_shows_as_backlink()
+    {
+        var ui = new Ui(lib => Ui.Seed(lib, "Einkauf.md", Note("Einkauf", "Liste\n")));
+        ui.Key(PhysicalKey.N, RawInputModifiers.Control);
+        ui.Type("Plan");
+        ui.Key(PhysicalKey.Enter);
+        foreach (var c in "Siehe [[Ei") { ui.Type(c.ToString()); await ui.Wait(20); }
+        Assert.Contains(ui.View.GetLogicalDescendants().OfType<ListBox>(), l => l.GetVisualDescendants().OfType<ListBoxItem>().Select(i => i.Content).SequenceEqual(new[] { "Einkauf" }));
+        ui.Key(PhysicalKey.Enter);
+        ui.Key(PhysicalKey.S, RawInputModifiers.Control);
+        Assert.EndsWith("---\nSiehe [[Einkauf]]\n", ui.Read("Plan.md"));
+
+        ui.Click(ui.Card("Einkauf"));
+        Assert.True(ui.Shows("VERWEISE HIERHER · 1"));
     }
 
     private static string FrontMatterBody(string text) => ViseNotes.Core.Model.FrontMatter.Parse(text).Body;

@@ -202,6 +202,8 @@ public sealed partial class MainView : UserControl
         Button Add(MaterialIconKind icon, string tip, Action action)
         {
             Button b = UiKit.Tool(icon, tip, action, null, false);
+            // A button that took the focus would clear the editor's selection before acting on it.
+            b.Focusable = false;
             bar.Children.Add(b);
             return b;
         }

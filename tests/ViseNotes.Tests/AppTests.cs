@@ -252,5 +252,43 @@ public sealed class AppTests
         Assert.True(ui.Shows("VERWEISE HIERHER · 1"));
     }
 
+    [AvaloniaFact]
+    public void Toolbar_buttons_format_the_selected_text()
+    {
+        var ui = new Ui(lib => Ui.Seed(lib, "Format.md", Note("Format", "x")), width: 1800);
+        ui.Click(ui.Card("Format"));
+        var editor = ui.All<TextBox>().Single(t => t.AcceptsReturn);
+        string Apply(string tool, string text = "zwei Worte")
+        {
+            ui.Click(editor);
+            ui.Key(PhysicalKey.A, RawInputModifiers.Control);
+            ui.Type(text);
+            ui.Key(PhysicalKey.A, RawInputModifiers.Control);
+            ui.Click(tool);
+            return editor.Text!;
+        }
+        Assert.Equal("**zwei Worte**", Apply("Fett (Strg+B)"));
+        Assert.Equal("*zwei Worte*", Apply("Kursiv (Strg+I)"));
+        Assert.Equal("~~zwei Worte~~", Apply("Durchgestrichen"));
+        Assert.Equal("==zwei Worte==", Apply("Markieren (Strg+Umschalt+H)"));
+        Assert.Equal("`zwei Worte`", Apply("Code"));
+        Assert.Equal("- zwei Worte", Apply("Aufzählung"));
+        Assert.Equal("1. zwei Worte", Apply("Nummerierung"));
+        Assert.Equal("- [ ] zwei Worte", Apply("Checkliste (Strg+Umschalt+C)"));
+        Assert.Equal("> zwei Worte", Apply("Zitat"));
+        Assert.Equal("  - Wort", Apply("Einrücken (Tab)", "- Wort"));
+        Assert.Equal("- Wort", Apply("Ausrücken (Umschalt+Tab)", "  - Wort"));
+        Assert.Equal("| Spalte 1 | Spalte 2 |\n| --- | --- |\n|  |  |\n", Apply("Tabelle"));
+        Assert.Equal("```\n\n```\n", Apply("Code-Block"));
+        Assert.Equal("---\n", Apply("Trennlinie"));
+        Apply("Zitat", "Titel");
+        ui.Menu(ui.Button("Überschrift"), "Überschrift 2");
+        Assert.Equal("## Titel", editor.Text);
+        ui.Menu(ui.Button("Überschrift"), "Überschrift 2");
+        Assert.Equal("## Titel", editor.Text);
+        ui.Menu(ui.Button("Überschrift"), "Normaler Text");
+        Assert.Equal("Titel", editor.Text);
+    }
+
     private static string FrontMatterBody(string text) => ViseNotes.Core.Model.FrontMatter.Parse(text).Body;
 }

@@ -162,7 +162,6 @@ public sealed partial class MainView : UserControl
         _watcher.Renamed += OnStoreFileChanged;
         _watcher.EnableRaisingEvents = true;
         ApplyLayout();
-        RefreshList();
         if (animate)
         {
             _body.Opacity = 0;

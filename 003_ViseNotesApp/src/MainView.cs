@@ -78,7 +78,9 @@ public sealed partial class MainView : UserControl
 
         _bottomNav.IsVisible = _layout == Layout.Narrow && _page != Page.Editor;
         UpdateBottomNav();
+        // The rebuilt header has a new, empty count label, which RefreshList fills.
         RebuildListHeader();
+        RefreshList();
         RebuildEditorChrome();
         if (tasks) { RefreshTasks(); }
     }

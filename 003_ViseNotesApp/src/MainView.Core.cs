@@ -187,12 +187,11 @@ public sealed partial class MainView : UserControl
     /// <summary>Liest Änderungen von außen ein; die offene Notiz wird nur ohne eigene Änderungen neu geladen.</summary>
     private void ExternalRefresh()
     {
-        var stamp = _current?.FilePath is { } file && File.Exists(file) ? File.GetLastWriteTimeUtc(file) : default;
-        var before = _current;
-        if (!_store.Refresh() || before is null || _dirty) return;
-        var now = before.FilePath is { } path && File.Exists(path) ? _store.Find(before.Id) : null;
-        if (now is null || ReferenceEquals(now, before) && stamp == File.GetLastWriteTimeUtc(now.FilePath!)) return;
-        OpenNote(now, keepPage: true);
+        var open = _current;
+        if (!_store.Refresh() || open is null || _dirty) return;
+        // The store reads a changed file into a new Note, so another object under the same Id
+        // means that the open note's file was changed.
+        if (_store.Find(open.Id) is { } reread && !ReferenceEquals(reread, open)) OpenNote(reread, keepPage: true);
     }
 
     private Button NavButton(MaterialIconKind icon, string label, Action action)
@@ -219,7 +218,7 @@ public sealed partial class MainView : UserControl
         {
             NoteCrypto.Decrypt(n.Body, password);
         }
-        catch (Exception)
+        catch (System.Security.Cryptography.CryptographicException)
         {
             error.Text = "Das Kennwort stimmt nicht.";
             error.IsVisible = true;

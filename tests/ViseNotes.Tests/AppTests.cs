@@ -188,7 +188,8 @@ public sealed class AppTests
         for (int i = 0; i < 30 && !ui.Shows("Oma anrufen"); i++) await ui.Wait(1000);
         Assert.True(ui.Shows("Oma anrufen"));
         ui.Click("Öffnen");
-        Assert.False(ui.Shows("Oma anrufen") && ui.All<Button>().Any(b => Avalonia.Automation.AutomationProperties.GetName(b) == "Öffnen"));
+        Assert.DoesNotContain(ui.All<Button>(), b => Avalonia.Automation.AutomationProperties.GetName(b) == "Öffnen");
+        Assert.Contains(ui.All<TextBox>(), t => t.Text == "Oma");
     }
 
     [AvaloniaFact]
@@ -288,6 +289,17 @@ public sealed class AppTests
         Assert.Equal("## Titel", editor.Text);
         ui.Menu(ui.Button("Überschrift"), "Normaler Text");
         Assert.Equal("Titel", editor.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task Note_edited_outside_the_program_is_shown_again()
+    {
+        var ui = new Ui(lib => Ui.Seed(lib, "Extern.md", "---\nid: 00000000e1e1\ntitle: Extern\n---\nalt\n"));
+        ui.Click(ui.Card("Extern"));
+        File.WriteAllText(Path.Combine(ui.Library, "Extern.md"), "---\nid: 00000000e1e1\ntitle: Extern\n---\nneu von außen\n");
+        for (int i = 0; i < 20 && !ui.All<TextBox>().Any(t => t.Text == "neu von außen\n"); i++) await ui.Wait(200);
+        Assert.Contains(ui.All<TextBox>(), t => t.Text == "neu von außen\n");
+        Assert.EndsWith("neu von außen\n", ui.Read("Extern.md"));
     }
 
     private static string FrontMatterBody(string text) => ViseNotes.Core.Model.FrontMatter.Parse(text).Body;

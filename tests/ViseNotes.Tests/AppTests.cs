@@ -150,6 +150,10 @@ public sealed class AppTests
         again.Type("geheim123");
         again.Click("Entsperren");
         Assert.Contains(again.All<TextBox>(), t => t.Text == "Die PIN ist 1234\n");
+
+        again.Menu(again.Button("Weitere Aktionen"), "Verschlüsselung entfernen …");
+        again.Click("Entfernen");
+        Assert.EndsWith("---\nDie PIN ist 1234\n", again.Read("Geheim.md"));
     }
 
     [AvaloniaFact]
@@ -300,6 +304,25 @@ public sealed class AppTests
         for (int i = 0; i < 20 && !ui.All<TextBox>().Any(t => t.Text == "neu von außen\n"); i++) await ui.Wait(200);
         Assert.Contains(ui.All<TextBox>(), t => t.Text == "neu von außen\n");
         Assert.EndsWith("neu von außen\n", ui.Read("Extern.md"));
+    }
+
+    [AvaloniaFact]
+    public void Note_is_tagged_and_the_list_filtered_by_its_tag()
+    {
+        var ui = new Ui(lib =>
+        {
+            Ui.Seed(lib, "a.md", Note("Brot", "backen"));
+            Ui.Seed(lib, "b.md", Note("Bericht", "schreiben"));
+        });
+        ui.Click(ui.Card("Brot"));
+        ui.Click("Schlagwort");
+        ui.Type("Haushalt, Küche");
+        ui.Click("Übernehmen");
+        Assert.Contains("tags: [Haushalt, Küche]\n", ui.Read("Brot.md"));
+
+        ui.Click("#Küche  1");
+        Assert.True(ui.Shows("#Küche"));
+        Assert.Equal(new[] { "Brot" }, ui.All<ListBoxItem>().Select(i => i.GetVisualDescendants().OfType<TextBlock>().First().Text));
     }
 
     private static string FrontMatterBody(string text) => ViseNotes.Core.Model.FrontMatter.Parse(text).Body;

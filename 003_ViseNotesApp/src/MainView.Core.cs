@@ -140,6 +140,8 @@ public sealed partial class MainView : UserControl
         OpenLibrary(_settings.Library.Length > 0 ? _settings.Library : Platform.Current.DefaultLibrary, animate: true);
         if (_settings.TrashDays > 0) Try("Papierkorb leeren", () => _store.PurgeTrash(_settings.TrashDays));
         if (_store.Find(_settings.LastNoteId) is { } last && !_store.IsInTrash(last)) OpenNote(last, keepPage: true);
+        // The window subscribes to TitleChanged only after construction, so it learns the reopened note's title here.
+        AttachedToVisualTree += (_, _) => { if (_current is { } n) TitleChanged?.Invoke(this, n.DisplayTitle + " – ViseNotes"); };
         _reminders.Start();
         if (_settings.CheckUpdatesOnStartup) _ = CheckUpdatesAsync(false);
         _started = true;
@@ -151,6 +153,7 @@ public sealed partial class MainView : UserControl
         _watcher?.Dispose();
         _current = null;
         _plain = null;
+        TitleChanged?.Invoke(this, "ViseNotes");
         _section = Section.All;
         _store = new NoteStore(path) { KeepHistory = _settings.KeepHistory };
         _store.Refresh();

@@ -70,6 +70,7 @@ public static class PdfExport
         {
             Title = title, Creator = "ViseNotes", Producer = "ViseNotes (GalvoVel)",
             Creation = DateTime.Now, Modified = DateTime.Now,
+            RasterDpi = SKDocumentPdfMetadata.DefaultRasterDpi, EncodingQuality = SKDocumentPdfMetadata.DefaultEncodingQuality,
         };
         using (var pdfDoc = SKDocument.CreatePdf(ms, meta))
         using (var footPaint = new SKPaint { Color = new SKColor(122, 133, 154), IsAntialias = true })

@@ -73,8 +73,8 @@ public sealed partial class MainView : UserControl
         // Scans the editor text through a throwaway Note, so the counts follow unsaved edits and
         // never the encrypted body.
         var items = TaskScanner.Scan(new Note { Body = text });
-        // "Wört" + "er" gives the plural for every count but 1, including 0.
-        var parts = new List<string> { $"{words} Wört" + (words == 1 ? "" : "er"), $"{text.Length} Zeichen" };
+        // "Wort" for a count of 1, "Wörter" for every other count, including 0.
+        var parts = new List<string> { $"{words} " + (words == 1 ? "Wort" : "Wörter"), $"{text.Length} Zeichen" };
         if (items.Count > 0) parts.Add($"{items.Count(t => t.Done)}/{items.Count} Aufgaben erledigt");
         parts.Add(_dirty ? "ungespeichert" : "gespeichert " + Relative(_current.Updated));
         _status.Text = string.Join(" · ", parts);

@@ -6,7 +6,9 @@ using Avalonia.Input.Raw;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using Peldevio.Ui;
 using ViseNotes.App.Services;
+using ViseNotes.App.Views;
 using ViseNotes.Core.Crypto;
 
 namespace ViseNotes.Tests;
@@ -286,6 +288,11 @@ public sealed class AppTests
         Assert.Equal("| Spalte 1 | Spalte 2 |\n| --- | --- |\n|  |  |\n", Apply("Tabelle"));
         Assert.Equal("```\n\n```\n", Apply("Code-Block"));
         Assert.Equal("---\n", Apply("Trennlinie"));
+        ui.Click(editor);
+        ui.Key(PhysicalKey.A, RawInputModifiers.Control);
+        ui.Key(PhysicalKey.Delete);
+        ui.Click("Aufzählung");
+        Assert.Equal("- ", editor.Text);
         Apply("Zitat", "Titel");
         ui.Menu(ui.Button("Überschrift"), "Überschrift 2");
         Assert.Equal("## Titel", editor.Text);
@@ -293,6 +300,30 @@ public sealed class AppTests
         Assert.Equal("## Titel", editor.Text);
         ui.Menu(ui.Button("Überschrift"), "Normaler Text");
         Assert.Equal("Titel", editor.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task Theme_change_recolours_the_preview_but_no_quote_it_dropped()
+    {
+        var ui = new Ui(lib => Ui.Seed(lib, "Zitat.md", Note("Zitat", "> alt\n")));
+        ui.Click(ui.Card("Zitat"));
+        var preview = ui.View.GetLogicalDescendants().OfType<MarkdownView>().First(v => v.Source == "> alt\n");
+        var dropped = preview.GetLogicalDescendants().OfType<MarkdownView>().Single();
+        var droppedText = dropped.Children[0];
+        ui.Click(ui.All<TextBox>().Single(t => t.AcceptsReturn));
+        ui.Key(PhysicalKey.A, RawInputModifiers.Control);
+        ui.Type("neu");
+        await ui.Wait(500);
+        Assert.Equal("neu", preview.Source);
+        var shown = preview.Children[0];
+        var theme = Palette.Current;
+        try
+        {
+            Palette.Apply(Avalonia.Application.Current!, Palette.Dark);
+            Assert.NotSame(shown, preview.Children[0]);
+            Assert.Same(droppedText, dropped.Children[0]);
+        }
+        finally { Palette.Apply(Avalonia.Application.Current!, theme); }
     }
 
     [AvaloniaFact]

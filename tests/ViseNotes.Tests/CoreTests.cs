@@ -29,6 +29,8 @@ public sealed class CoreTests : IDisposable
         Assert.True(blocks.Single(b => b.Kind == BlockKind.Task).Done);
         Assert.Equal("cs", blocks.Single(b => b.Kind == BlockKind.Code).Info);
         Assert.Equal(2, blocks.Single(b => b.Kind == BlockKind.Table).Rows.Count);
+        Assert.Equal("Lernen: C#", Md.Parse("## Lernen: C#")[0].Text);
+        Assert.Equal("Titel", Md.Parse("## Titel ##")[0].Text);
 
         var spans = Md.Inline("**fett** und *kursiv* [[Andere Notiz]] #idee");
         Assert.Contains(spans, s => s.Text == "fett" && s.Style.HasFlag(InlineStyle.Bold));
@@ -64,6 +66,11 @@ public sealed class CoreTests : IDisposable
         Assert.Equal(n.Updated, again.Updated);
         Assert.Equal(n.Body, again.Body);
         Assert.Equal(n.Extra, again.Extra);
+
+        var listed = FrontMatter.Parse("---\ntags:\n  - Haushalt\n  - Küche\naliases:\n  - Einkauf\n---\nText\n");
+        Assert.Equal(new[] { "Haushalt", "Küche" }, listed.Tags);
+        Assert.Contains(listed.Extra, e => e.Key == "aliases" && e.Value == "[Einkauf]");
+        Assert.Equal("Text\n", FrontMatter.Parse("---\n---\nText\n").Body);
     }
 
     [Fact]
@@ -256,6 +263,7 @@ public sealed class CoreTests : IDisposable
         Assert.Equal(new DateTime(2026, 12, 23), QuickDate.Parse("Urlaub in 2 wochen", now).Due);
         Assert.Equal(new DateTime(2026, 12, 10, 9, 30, 0), QuickDate.Parse("Anruf 9:30", now).Due);
         Assert.Equal(("3 Äpfel kaufen", (DateTime?)null, false), QuickDate.Parse("3 Äpfel kaufen", now));
+        Assert.Equal(("3 Äpfel kaufen", (DateTime?)new DateTime(2026, 12, 10, 9, 0, 0), true), QuickDate.Parse("3 Äpfel kaufen um 9", now));
         Assert.Equal(("Morgenrunde", (DateTime?)null, false), QuickDate.Parse("Morgenrunde", now));
         Assert.Null(QuickDate.Parse("Feier 31.2.", now).Due);
         Assert.Equal("Zahnarzt @2026-12-10 09:00", QuickDate.ToTaskText("Zahnarzt morgen um 9", now));
@@ -343,7 +351,7 @@ public sealed class CoreTests : IDisposable
     public void Docx_export_opens_again_with_the_sdk()
     {
         using var ms = new MemoryStream();
-        DocxExport.Write(ms, "Bericht", "## Abschnitt\n\nEin **fetter** Satz.\n\n- Punkt eins\n\n| a | b |\n|---|---|\n| 1 | 2 |\n");
+        DocxExport.Write(ms, "Bericht", "## Abschnitt\n\nEin **fetter** Satz.\n\n**Frist @2026-05-01** mit **`Code`**\n\n- Punkt eins\n\n| **a** | b |\n|---|---|\n| 1 | 2 |\n");
         ms.Position = 0;
         using var doc = WordprocessingDocument.Open(ms, false);
         var text = doc.MainDocumentPart!.Document!.Body!.InnerText;
@@ -352,6 +360,7 @@ public sealed class CoreTests : IDisposable
         Assert.Contains("Ein fetter Satz.", text);
         Assert.Contains("Punkt eins", text);
         Assert.Single(doc.MainDocumentPart.Document.Body.Elements<DocumentFormat.OpenXml.Wordprocessing.Table>());
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc));
     }
 
     // ---- Company colours ----

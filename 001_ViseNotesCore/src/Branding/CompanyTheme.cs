@@ -63,7 +63,7 @@ public static class CompanyTheme
         string url = Str(root, "pack");
         string sha = Str(root, "sha256").ToLowerInvariant();
         // A missing or non-integer size becomes 0 and so rejects the feed.
-        long size = root.TryGetProperty("size", out var s) && s.TryGetInt64(out var n) ? n : 0;
+        long size = root.TryGetProperty("size", out var s) && s.ValueKind == JsonValueKind.Number && s.TryGetInt64(out var n) ? n : 0;
         return Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttps
                && sha.Length == 64 && size > 0 && size <= MaxPackSize
             ? new CompanyThemeFeed(Int(root, "version", 0), url, sha, size) : null;
@@ -135,8 +135,9 @@ public static class CompanyTheme
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() ?? "" : "";
     /// <summary>
-    /// Values that are missing or do not fit an Int32 give the fallback.
+    /// Values that are missing, not numbers or do not fit an Int32 give the fallback.
     /// </summary>
     private static int Int(JsonElement e, string name, int fallback) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.TryGetInt32(out var n) ? n : fallback;
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number
+            && v.TryGetInt32(out var n) ? n : fallback;
 }

@@ -114,20 +114,30 @@ namespace ViseNotes.Core.Export
             foreach (var span in Md.Inline(text))
             {
                 var props = new RunProperties();
-                if (span.Style.HasFlag(InlineStyle.Bold)) props.Append(new Bold());
-                if (span.Style.HasFlag(InlineStyle.Italic)) props.Append(new Italic());
-                if (span.Style.HasFlag(InlineStyle.Strike)) props.Append(new Strike());
+                // The typed properties keep the schema's order and one element of each kind,
+                // whatever styles a span combines (bold code, a date in bold text).
+                if (span.Style.HasFlag(InlineStyle.Bold)) props.Bold = new Bold();
+                if (span.Style.HasFlag(InlineStyle.Italic)) props.Italic = new Italic();
+                if (span.Style.HasFlag(InlineStyle.Strike)) props.Strike = new Strike();
                 if (span.Style.HasFlag(InlineStyle.Code))
-                    props.Append(new RunFonts { Ascii = "Consolas", HighAnsi = "Consolas" },
-                        new Shading { Val = ShadingPatternValues.Clear, Fill = "EEF2F7" });
+                {
+                    props.RunFonts = new RunFonts { Ascii = "Consolas", HighAnsi = "Consolas" };
+                    props.Shading = new Shading { Val = ShadingPatternValues.Clear, Fill = "EEF2F7" };
+                }
                 if (span.Style.HasFlag(InlineStyle.Link) || span.Style.HasFlag(InlineStyle.WikiLink))
-                    props.Append(new Color { Val = "0B7A8C" }, new Underline { Val = UnderlineValues.Single });
+                {
+                    props.Color = new Color { Val = "0B7A8C" };
+                    props.Underline = new Underline { Val = UnderlineValues.Single };
+                }
                 if (span.Style.HasFlag(InlineStyle.Tag))
-                    props.Append(new Color { Val = "6A3FE0" });
+                    props.Color = new Color { Val = "6A3FE0" };
                 if (span.Style.HasFlag(InlineStyle.Date))
-                    props.Append(new Color { Val = "00838F" }, new Bold());
+                {
+                    props.Color = new Color { Val = "00838F" };
+                    props.Bold = new Bold();
+                }
                 if (span.Style.HasFlag(InlineStyle.Highlight))
-                    props.Append(new Highlight { Val = HighlightColorValues.Yellow });
+                    props.Highlight = new Highlight { Val = HighlightColorValues.Yellow };
                 // U+2028 marks a hard break from the paragraph case, so each extra piece starts
                 // after a Break in the same run and keeps the span's formatting.
                 var lines = span.Text.Split('\u2028');
@@ -176,7 +186,7 @@ namespace ViseNotes.Core.Export
                     if (r == 0)
                     {
                         foreach (var run in cell.Elements<Run>())
-                            run.PrependChild(new RunProperties(new Bold()));
+                            (run.RunProperties ??= new RunProperties()).Bold = new Bold();
                     }
                     var td = new TableCell(cell);
                     if (r == 0)

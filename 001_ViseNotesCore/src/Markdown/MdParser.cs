@@ -6,10 +6,11 @@ namespace ViseNotes.Core.Markdown;
 public static partial class Md
 {
     /// <summary>
-    /// Closing hashes are stripped: "## Title ##" gives level 2 and "Title". Hashes need whitespace
-    /// after them, so "#tag" is not a heading.
+    /// Closing hashes are stripped: "## Title ##" gives level 2 and "Title"; they need whitespace
+    /// before them, so "## C#" keeps its hash. Hashes need whitespace after them, so "#tag" is not
+    /// a heading.
     /// </summary>
-    [GeneratedRegex(@"^(#{1,6})\s+(.*?)\s*#*\s*$")] private static partial Regex HeadingRe();
+    [GeneratedRegex(@"^(#{1,6})\s+(.*?)(?:\s+#+)?\s*$")] private static partial Regex HeadingRe();
     [GeneratedRegex(@"^(\s*)[-*+]\s+\[([ xX])\]\s?(.*)$")] private static partial Regex TaskRe();
     [GeneratedRegex(@"^(\s*)[-*+]\s+(.*)$")] private static partial Regex BulletRe();
     [GeneratedRegex(@"^(\s*)(\d{1,9})[.)]\s+(.*)$")] private static partial Regex NumberRe();

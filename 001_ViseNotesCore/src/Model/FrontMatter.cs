@@ -25,19 +25,28 @@ public static class FrontMatter
             int end = content.IndexOf("\n" + Fence, Fence.Length, StringComparison.Ordinal);
             if (end > 0)
             {
-                var block = content[(Fence.Length + 1)..end];
+                // An empty block ("---" right after the opening line) finds its "\n---" at 3.
+                var block = content[(Fence.Length + 1)..Math.Max(end, Fence.Length + 1)];
                 // after points past "\n---"; one following newline is also skipped.
                 int after = end + Fence.Length + 1; // skip newline + closing fence
                 if (after < content.Length && content[after] == '\n') after++;
                 body = after <= content.Length ? content[after..] : "";
-                foreach (var raw in block.Split('\n'))
+                var lines = block.Split('\n');
+                for (int i = 0; i < lines.Length; i++)
                 {
+                    var raw = lines[i];
                     // The split is at the first colon, so "title: a: b" gives "a: b". Lines
                     // without a key are ignored.
                     int colon = raw.IndexOf(':');
                     if (colon <= 0) continue;
                     string key = raw[..colon].Trim();
                     string value = Unquote(raw[(colon + 1)..].Trim());
+                    // A key without a value may be followed by a block list ("  - a" lines),
+                    // which is read as the inline list "[a, b]".
+                    var items = new List<string>();
+                    while (value.Length == 0 && i + 1 < lines.Length && lines[i + 1].TrimStart().StartsWith("- "))
+                        items.Add(lines[++i].TrimStart()[2..].Trim());
+                    if (items.Count > 0) value = "[" + string.Join(", ", items) + "]";
                     Apply(note, key, value);
                 }
             }

@@ -205,7 +205,11 @@ public sealed partial class NoteStore
         var full = parent.Length == 0 ? clean : parent + "/" + clean;
         if (full == notebook) return full;
         var target = NotebookPath(full);
-        if (Directory.Exists(target)) throw new InvalidOperationException($"Das Notizbuch „{clean}“ gibt es schon.");
+        // A change of case alone finds the notebook's own folder where names ignore case; then
+        // only a folder that really carries the new name counts.
+        if (Directory.Exists(target) && (!string.Equals(full, notebook, StringComparison.OrdinalIgnoreCase)
+                || Directory.EnumerateDirectories(Path.GetDirectoryName(target)!).Any(d => Path.GetFileName(d) == clean)))
+            throw new InvalidOperationException($"Das Notizbuch „{clean}“ gibt es schon.");
         Directory.Move(NotebookPath(notebook), target);
         Rebase(notebook, full);
         return full;

@@ -97,10 +97,10 @@ public static partial class QuickDate
         }
 
         bool hasTime = false;
-        var mTime = TimeRe().Match(text);
-        // A bare number such as "3 Äpfel" is not read as a time.
-        if (mTime.Success && (mTime.Groups[2].Success || mTime.Value.Contains("uhr", StringComparison.OrdinalIgnoreCase)
-                              || mTime.Value.StartsWith("um", StringComparison.OrdinalIgnoreCase)))
+        // A bare number such as "3 Äpfel" is not read as a time, but a later time phrase still is.
+        var mTime = TimeRe().Matches(text).FirstOrDefault(t => t.Groups[2].Success || t.Value.Contains("uhr", StringComparison.OrdinalIgnoreCase)
+                              || t.Value.StartsWith("um", StringComparison.OrdinalIgnoreCase));
+        if (mTime is not null)
         {
             int h = int.Parse(mTime.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
             int m = mTime.Groups[2].Success ? int.Parse(mTime.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) : 0;

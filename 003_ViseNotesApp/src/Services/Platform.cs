@@ -96,8 +96,9 @@ public class DesktopPlatform : IPlatform
 
     public virtual void OpenUrl(string url)
     {
-        // xdg-open is started directly; a missing binary or other failure is ignored.
-        try { Process.Start(new ProcessStartInfo("xdg-open", url) { UseShellExecute = false }); }
+        // xdg-open is started directly, with the URL as one argument even where it holds spaces
+        // or quotes; a missing binary or other failure is ignored.
+        try { Process.Start(new ProcessStartInfo("xdg-open") { UseShellExecute = false, ArgumentList = { url } })?.Dispose(); }
         catch { }
     }
 

@@ -95,6 +95,8 @@ public static class UpdateService
             // Case-insensitive, so an upper-case hex checksum in the offer also matches.
             if (!string.Equals(sha, offer.Sha256, StringComparison.OrdinalIgnoreCase))
             {
+                // Closed first: an open file can't be deleted on Windows.
+                check.Close();
                 File.Delete(part);
                 throw new InvalidDataException("Die heruntergeladene Datei ist beschädigt (Prüfsumme stimmt nicht). Bitte später erneut versuchen.");
             }

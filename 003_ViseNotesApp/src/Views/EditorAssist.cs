@@ -79,8 +79,8 @@ public static partial class EditorAssist
         string[] lines = text[lineStart..lineEnd].Split('\n');
         bool numbered = prefix == "1. ";
         bool isHeading = prefix.StartsWith('#');
-        // Blank lines are ignored. With no non-blank lines, All is true, so the removal path runs.
-        bool allHas = lines.Where(l => l.Trim().Length > 0).All(l =>
+        // Blank lines are ignored. With no non-blank lines, allHas is false, so the prefix is added.
+        bool allHas = lines.Any(l => l.Trim().Length > 0) && lines.Where(l => l.Trim().Length > 0).All(l =>
             numbered ? Regex.IsMatch(l.TrimStart(), @"^\d+[.)]\s") : l.TrimStart().StartsWith(prefix));
         for (int i = 0; i < lines.Length; i++)
         {

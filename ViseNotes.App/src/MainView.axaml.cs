@@ -1,8 +1,0 @@
-using System;
-using Avalonia.Controls;
-
-namespace ViseNotes.App;
-
-public sealed partial class MainView : UserControl
-{
-}

@@ -17,7 +17,7 @@ public sealed partial class MainView : UserControl
     private async Task ShowSettingsAsync()
     {
         var p = new StackPanel { Spacing = 10 };
-        p.Children.Add(new TextBlock { Text = "DARSTELLUNG" }.Nx("label"));
+        p.Children.Add(new TextBlock { Text = "DARSTELLUNG" }.WithClasses("label"));
         var theme = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         var themes = new List<(string Key, string Name)>();
         if (CompanyBranding.CompanyPalette() is not null)
@@ -32,7 +32,7 @@ public sealed partial class MainView : UserControl
         theme.SelectedIndex = Math.Max(0, themes.FindIndex(t => t.Key == currentTheme));
         p.Children.Add(theme);
 
-        p.Children.Add(new TextBlock { Text = "EDITOR" }.Nx("label").Nm(new Thickness(0, 8, 0, 0)));
+        p.Children.Add(new TextBlock { Text = "EDITOR" }.WithClasses("label").WithMargin(new Thickness(0, 8, 0, 0)));
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         row.Children.Add(new TextBlock { Text = "Schriftgröße", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) });
         // Snapping to ticks of 1 keeps the stored size a whole number from 12 to 22.
@@ -48,7 +48,7 @@ public sealed partial class MainView : UserControl
         var mono = new CheckBox { Content = "Feste Zeichenbreite im Editor (Monospace)", IsChecked = _settings.EditorMonospace };
         p.Children.Add(mono);
 
-        p.Children.Add(new TextBlock { Text = "SPEICHERN" }.Nx("label").Nm(new Thickness(0, 8, 0, 0)));
+        p.Children.Add(new TextBlock { Text = "SPEICHERN" }.WithClasses("label").WithMargin(new Thickness(0, 8, 0, 0)));
         var history = new CheckBox { Content = "Versionsverlauf führen (höchstens alle 10 Minuten eine Fassung)", IsChecked = _settings.KeepHistory };
         p.Children.Add(history);
         var trashRow = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
@@ -65,10 +65,10 @@ public sealed partial class MainView : UserControl
         string? newLibrary = null;
         if (Platform.Current.CanChooseLibrary)
         {
-            p.Children.Add(new TextBlock { Text = "NOTIZEN-ORDNER" }.Nx("label").Nm(new Thickness(0, 8, 0, 0)));
-            var path = new TextBlock { Text = _store.Root, TextWrapping = TextWrapping.Wrap }.Nx("dim");
+            p.Children.Add(new TextBlock { Text = "NOTIZEN-ORDNER" }.WithClasses("label").WithMargin(new Thickness(0, 8, 0, 0)));
+            var path = new TextBlock { Text = _store.Root, TextWrapping = TextWrapping.Wrap }.WithClasses("dim");
             p.Children.Add(path);
-            p.Children.Add(new TextBlock { Text = "Tipp: Einen Nextcloud-, OneDrive- oder Netzwerk-Ordner wählen – dann sind die Notizen auf allen Geräten gleich.", TextWrapping = TextWrapping.Wrap, FontSize = 12 }.Nx("mute"));
+            p.Children.Add(new TextBlock { Text = "Tipp: Einen Nextcloud-, OneDrive- oder Netzwerk-Ordner wählen – dann sind die Notizen auf allen Geräten gleich.", TextWrapping = TextWrapping.Wrap, FontSize = 12 }.WithClasses("mute"));
             var pick = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
             pick.Children.Add(UiKit.Ghost("Ordner wählen …", async () =>
             {
@@ -88,7 +88,7 @@ public sealed partial class MainView : UserControl
             p.Children.Add(pick);
         }
 
-        p.Children.Add(new TextBlock { Text = "UPDATES" }.Nx("label").Nm(new Thickness(0, 8, 0, 0)));
+        p.Children.Add(new TextBlock { Text = "UPDATES" }.WithClasses("label").WithMargin(new Thickness(0, 8, 0, 0)));
         var auto = new CheckBox { Content = "Beim Start automatisch nach Updates suchen", IsChecked = _settings.CheckUpdatesOnStartup };
         p.Children.Add(auto);
 
@@ -149,19 +149,19 @@ public sealed partial class MainView : UserControl
         title.Inlines!.Add(new Avalonia.Controls.Documents.Run("PELDEVIO") { FontWeight = FontWeight.SemiBold, Foreground = Palette.Brush("Accent") });
         title.Inlines.Add(new Avalonia.Controls.Documents.Run("NOTES") { FontWeight = FontWeight.Light });
         names.Children.Add(title);
-        names.Children.Add(new TextBlock { Text = $"Version {UpdateService.DisplayVersion} · {Platform.Current.Name}" }.Nx("dim"));
+        names.Children.Add(new TextBlock { Text = $"Version {UpdateService.DisplayVersion} · {Platform.Current.Name}" }.WithClasses("dim"));
         row.Children.Add(names);
         p.Children.Add(row);
         if (CompanyBranding.CompanyName.Length > 0)
-            p.Children.Add(new TextBlock { Text = $"Für {CompanyBranding.CompanyName} · Gebaut von GalvoVel" }.Nx("accent").Nm(new Thickness(0, 8, 0, 0)));
+            p.Children.Add(new TextBlock { Text = $"Für {CompanyBranding.CompanyName} · Gebaut von GalvoVel" }.WithClasses("accent").WithMargin(new Thickness(0, 8, 0, 0)));
         p.Children.Add(new TextBlock
         {
             Text = "Notizen, Checklisten und Aufgaben im PELDEVIO-Office-Design: Markdown mit Live-Vorschau, Notizbücher, "
                  + "Schlagwörter, Verweise zwischen Notizen, Aufgaben mit Fälligkeit über alle Notizen, Erinnerungen, "
                  + "Vorlagen, Versionsverlauf, Verschlüsselung und Export als Word, PDF, HTML und Markdown.",
             TextWrapping = TextWrapping.Wrap
-        }.Nm(new Thickness(0, 10, 0, 0)));
-        p.Children.Add(new TextBlock { Text = $"Notizen: {_store.Root}\nEinstellungen: {Platform.Current.DataDirectory}\n\nVerwendete Bibliotheken: Avalonia (MIT), Open XML SDK (MIT), BouncyCastle (MIT), Material Design Icons (Apache 2.0), Schrift Inter (SIL OFL 1.1).", TextWrapping = TextWrapping.Wrap, FontSize = 12 }.Nx("mute").Nm(new Thickness(0, 6, 0, 0)));
+        }.WithMargin(new Thickness(0, 10, 0, 0)));
+        p.Children.Add(new TextBlock { Text = $"Notizen: {_store.Root}\nEinstellungen: {Platform.Current.DataDirectory}\n\nVerwendete Bibliotheken: Avalonia (MIT), Open XML SDK (MIT), BouncyCastle (MIT), Material Design Icons (Apache 2.0), Schrift Inter (SIL OFL 1.1).", TextWrapping = TextWrapping.Wrap, FontSize = 12 }.WithClasses("mute").WithMargin(new Thickness(0, 6, 0, 0)));
         // The licence line appears only where the platform requires a licence and the current one
         // is valid.
         if (Platform.Current.RequiresLicense && License.Current() is { Valid: true } lic)
@@ -170,10 +170,10 @@ public sealed partial class MainView : UserControl
                 Text = $"Lizenz: PeldevioOffice für Android · {lic.Company}{(lic.Label is null ? "" : $" ({lic.Label})")} · Schlüssel {lic.Key}"
                        + (lic.Expires is null ? "" : $" · gültig bis {lic.Expires}"),
                 TextWrapping = TextWrapping.Wrap, FontSize = 12
-            }.Nx("dim").Nm(new Thickness(0, 6, 0, 0)));
+            }.WithClasses("dim").WithMargin(new Thickness(0, 6, 0, 0)));
         // „Ein Programm von GalvoVel · galvovel.global" – der Link ist anklickbar.
-        var foot = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal }.Nm(new Thickness(0, 10, 0, 0));
-        foot.Children.Add(new TextBlock { Text = "Ein Programm von GalvoVel · " }.Nx("dim").Nv(VerticalAlignment.Center));
+        var foot = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal }.WithMargin(new Thickness(0, 10, 0, 0));
+        foot.Children.Add(new TextBlock { Text = "Ein Programm von GalvoVel · " }.WithClasses("dim").WithVerticalAlignment(VerticalAlignment.Center));
         var swf = new Button { Content = "galvovel.global", Padding = new Thickness(0), Background = Brushes.Transparent, BorderThickness = new Thickness(0), Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
         // Bound to the resource rather than read once, so the link colour follows a theme change.
         swf.Bind(TemplatedControl.ForegroundProperty, swf.GetResourceObservable("Accent"));
@@ -181,7 +181,7 @@ public sealed partial class MainView : UserControl
         foot.Children.Add(swf);
         p.Children.Add(foot);
         // The year comes from the local clock each time the dialog opens.
-        p.Children.Add(new TextBlock { Text = $"© {DateTime.Now.Year} GalvoVel" }.Nx("mute").Nx(t => t.FontSize = 11));
+        p.Children.Add(new TextBlock { Text = $"© {DateTime.Now.Year} GalvoVel" }.WithClasses("mute").With(t => t.FontSize = 11));
 
         // cancel: 0 makes closing the dialog count as "OK". Only the second button starts a manual
         // update check.

@@ -8,21 +8,19 @@ namespace Peldevio.Ui;
 public static class Chain
 {
     /// <summary>Fügt eine oder mehrere (durch Leerzeichen getrennte) Stilklassen hinzu.</summary>
-    public static T Nx<T>(this T c, string classes) where T : StyledElement
+    public static T WithClasses<T>(this T c, string classes) where T : StyledElement
     {
         foreach (var cls in classes.Split(' ', StringSplitOptions.RemoveEmptyEntries)) c.Classes.Add(cls);
         return c;
     }
 
-    public static T Nx<T>(this T c, Action<T> setup) => c.With(setup);
-
-    public static T Nm<T>(this T c, Thickness margin) where T : Layoutable
+    public static T WithMargin<T>(this T c, Thickness margin) where T : Layoutable
     {
         c.Margin = margin;
         return c;
     }
 
-    public static T Nv<T>(this T c, VerticalAlignment alignment) where T : Layoutable
+    public static T WithVerticalAlignment<T>(this T c, VerticalAlignment alignment) where T : Layoutable
     {
         c.VerticalAlignment = alignment;
         return c;

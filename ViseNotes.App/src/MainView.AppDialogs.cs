@@ -51,7 +51,7 @@ public sealed partial class MainView : UserControl
         p.Children.Add(new TextBlock { Text = "SPEICHERN" }.WithClasses("label").WithMargin(new Thickness(0, 8, 0, 0)));
         var history = new CheckBox { Content = "Versionsverlauf führen (höchstens alle 10 Minuten eine Fassung)", IsChecked = _settings.KeepHistory };
         p.Children.Add(history);
-        var trashRow = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
+        var trashRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         trashRow.Children.Add(new TextBlock { Text = "Papierkorb automatisch leeren nach", VerticalAlignment = VerticalAlignment.Center });
         var trash = new ComboBox { ItemsSource = new[] { "7 Tagen", "30 Tagen", "90 Tagen", "nie" } };
         // Only 7, 30 and 90 have their own entries. Any other stored value shows as "nie", and
@@ -69,7 +69,7 @@ public sealed partial class MainView : UserControl
             var path = new TextBlock { Text = _store.Root, TextWrapping = TextWrapping.Wrap }.WithClasses("dim");
             p.Children.Add(path);
             p.Children.Add(new TextBlock { Text = "Tipp: Einen Nextcloud-, OneDrive- oder Netzwerk-Ordner wählen – dann sind die Notizen auf allen Geräten gleich.", TextWrapping = TextWrapping.Wrap, FontSize = 12 }.WithClasses("mute"));
-            var pick = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
+            var pick = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             pick.Children.Add(UiKit.Ghost("Ordner wählen …", async () =>
             {
                 var sp = TopLevel.GetTopLevel(this)?.StorageProvider;
@@ -78,10 +78,10 @@ public sealed partial class MainView : UserControl
                 { Title = "Ordner für die Notizen", AllowMultiple = false });
                 if (folders.Count > 0)
                 {
-                    var p2 = folders[0].TryGetLocalPath();
+                    var folder = folders[0].TryGetLocalPath();
                     // Folders without a local path yield null and are ignored, so the current
                     // library stays.
-                    if (p2 is not null) { newLibrary = p2; path.Text = p2 + "  (wird übernommen)"; }
+                    if (folder is not null) { newLibrary = folder; path.Text = folder + "  (wird übernommen)"; }
                 }
             }));
             pick.Children.Add(UiKit.Ghost("Im Dateimanager zeigen", () => Platform.Current.OpenUrl(new Uri(_store.Root).AbsoluteUri)));
@@ -141,7 +141,7 @@ public sealed partial class MainView : UserControl
     private async Task ShowAboutAsync()
     {
         var p = new StackPanel { Spacing = 4 };
-        var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 14 };
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14 };
         var logo = Logo();
         if (logo is not null) row.Children.Add(new Image { Source = logo, Width = 68, Height = 68 });
         var names = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -172,13 +172,13 @@ public sealed partial class MainView : UserControl
                 TextWrapping = TextWrapping.Wrap, FontSize = 12
             }.WithClasses("dim").WithMargin(new Thickness(0, 6, 0, 0)));
         // „Ein Programm von GalvoVel · galvovel.global" – der Link ist anklickbar.
-        var foot = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal }.WithMargin(new Thickness(0, 10, 0, 0));
+        var foot = new StackPanel { Orientation = Orientation.Horizontal }.WithMargin(new Thickness(0, 10, 0, 0));
         foot.Children.Add(new TextBlock { Text = "Ein Programm von GalvoVel · " }.WithClasses("dim").WithVerticalAlignment(VerticalAlignment.Center));
-        var swf = new Button { Content = "galvovel.global", Padding = new Thickness(0), Background = Brushes.Transparent, BorderThickness = new Thickness(0), Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
+        var link = new Button { Content = "galvovel.global", Padding = new Thickness(0), Background = Brushes.Transparent, BorderThickness = new Thickness(0), Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
         // Bound to the resource rather than read once, so the link colour follows a theme change.
-        swf.Bind(TemplatedControl.ForegroundProperty, swf.GetResourceObservable("Accent"));
-        swf.Click += (_, _) => Platform.Current.OpenUrl("https://galvovel.global");
-        foot.Children.Add(swf);
+        link.Bind(TemplatedControl.ForegroundProperty, link.GetResourceObservable("Accent"));
+        link.Click += (_, _) => Platform.Current.OpenUrl("https://galvovel.global");
+        foot.Children.Add(link);
         p.Children.Add(foot);
         // The year comes from the local clock each time the dialog opens.
         p.Children.Add(new TextBlock { Text = $"© {DateTime.Now.Year} GalvoVel" }.WithClasses("mute").With(t => t.FontSize = 11));

@@ -239,9 +239,9 @@ public sealed partial class MainView : UserControl
         // Tasks from archived notes are left out of both the list and the counts.
         var all = _store.Notes.Where(n => !n.Archived).SelectMany(TaskScanner.Scan).ToList();
         var now = DateTime.Now;
-        var open_ = all.Count(t => !t.Done);
+        var open = all.Count(t => !t.Done);
         // The done count is derived as total minus open, e.g. 12 tasks with 9 open gives 3 done.
-        _taskStats.Text = $"{open_} offen · {all.Count(t => !t.Done && t.IsToday(now))} heute · {all.Count(t => t.IsOverdue(now))} überfällig · {all.Count - open_} erledigt";
+        _taskStats.Text = $"{open} offen · {all.Count(t => !t.Done && t.IsToday(now))} heute · {all.Count(t => t.IsOverdue(now))} überfällig · {all.Count - open} erledigt";
 
         _taskChips.Children.Clear();
         foreach (var (key, label) in new[] { ("offen", "Offen"), ("alle", "Alle"), ("erledigt", "Erledigt") })

@@ -9,11 +9,12 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Material.Icons;
+using Peldevio.Ui;
 using ViseNotes.App.Services;
 using ViseNotes.App.Views;
 using ViseNotes.Core.Model;
 using ViseNotes.Core.Search;
-using IoPath = System.IO.Path;
 
 namespace ViseNotes.App;
 
@@ -51,7 +52,7 @@ public sealed partial class MainView
         col.Children.Add(box);
         // Suggestions leave out tags the note already has, compared case-insensitively in the
         // current culture, and are capped at 24. The chips start unchecked.
-        var existing = _store.AllTags().Select(t => t.Item1).Where(t => !n.Tags.Contains(t, StringComparer.CurrentCultureIgnoreCase)).Take(24).ToList();
+        var existing = _store.AllTags().Select(t => t.tag).Where(t => !n.Tags.Contains(t, StringComparer.CurrentCultureIgnoreCase)).Take(24).ToList();
         if (existing.Count > 0)
         {
             var label = new TextBlock { Text = "VORHANDEN" };
@@ -67,7 +68,7 @@ public sealed partial class MainView
                 {
                     // The box text is re-parsed on every click so that typed edits are kept.
                     // Checking adds the tag once. Unchecking removes every case-insensitive match.
-                    var list = ViseNotes.Core.Model.FrontMatter.ParseList(box.Text ?? "");
+                    var list = FrontMatter.ParseList(box.Text ?? "");
                     if (chip.IsChecked == true) { if (!list.Contains(tag, StringComparer.CurrentCultureIgnoreCase)) list.Add(tag); }
                     else list.RemoveAll(x => string.Equals(x, tag, StringComparison.CurrentCultureIgnoreCase));
                     box.Text = string.Join(", ", list);
@@ -76,11 +77,11 @@ public sealed partial class MainView
             }
             col.Children.Add(chips);
         }
-        if (await Dialogs.ShowAsync("Schlagwörter", col, new[] { "Übernehmen", "Abbrechen" }, primary: 0, cancel: 1, icon: Material.Icons.MaterialIconKind.Tag) != 0) return;
+        if (await Dialogs.ShowAsync("Schlagwörter", col, new[] { "Übernehmen", "Abbrechen" }, primary: 0, cancel: 1, icon: MaterialIconKind.Tag) != 0) return;
         if (ReferenceEquals(n, _current)) SaveNow();
         // Tags are trimmed, spaces become hyphens and empty entries are dropped, e.g. " Projekt
         // Alpha " becomes "Projekt-Alpha".
-        n.Tags = ViseNotes.Core.Model.FrontMatter.ParseList(box.Text ?? "").Select(t => t.Trim().Replace(' ', '-')).Where(t => t.Length > 0).ToList();
+        n.Tags = FrontMatter.ParseList(box.Text ?? "").Select(t => t.Trim().Replace(' ', '-')).Where(t => t.Length > 0).ToList();
         Try("Speichern", () => _store.Save(n));
         if (ReferenceEquals(n, _current)) BuildMetaRow();
     }
@@ -99,7 +100,7 @@ public sealed partial class MainView
                 BorderThickness = new Thickness(n.Color == key ? 3 : 1),
             };
             circle.Bind(Border.BorderBrushProperty, circle.GetResourceObservable(n.Color == key ? "Text" : "LineBright"));
-            if (string.IsNullOrEmpty(hex)) circle.Child = Peldevio.Ui.UiKit.Icon(Material.Icons.MaterialIconKind.BlockHelper, 16);
+            if (string.IsNullOrEmpty(hex)) circle.Child = UiKit.Icon(MaterialIconKind.BlockHelper, 16);
             var btn = new Button { Content = circle, Background = Brushes.Transparent, Padding = new Thickness(5), BorderThickness = new Thickness(0) };
             ToolTip.SetTip(btn, label);
             // A swatch click records its key and closes the dialog itself. The ShowAsync result
@@ -107,7 +108,7 @@ public sealed partial class MainView
             btn.Click += (_, _) => { chosen = key; Dialogs.CancelTop(); };
             col.Children.Add(btn);
         }
-        await Dialogs.ShowAsync("Farbe", col, new[] { "Schließen" }, primary: -1, cancel: 0, icon: Material.Icons.MaterialIconKind.Palette, width: 380);
+        await Dialogs.ShowAsync("Farbe", col, new[] { "Schließen" }, primary: -1, cancel: 0, icon: MaterialIconKind.Palette, width: 380);
         // Closing without a pick, or picking the colour the note already has, saves nothing.
         if (chosen == null || chosen == n.Color) return;
         if (ReferenceEquals(n, _current)) SaveNow();
@@ -121,9 +122,9 @@ public sealed partial class MainView
     {
         // The empty name stands for the top level and is listed first as "Allgemein".
         var books = new List<string> { "" }; books.AddRange(_store.Notebooks());
-        var items = books.Select(b => (b.Length == 0 ? Material.Icons.MaterialIconKind.Home : Material.Icons.MaterialIconKind.NotebookMultiple,
+        var items = books.Select(b => (b.Length == 0 ? MaterialIconKind.Home : MaterialIconKind.NotebookMultiple,
             b.Length == 0 ? "Allgemein" : b.Replace("/", " › "), b == n.Notebook ? "aktuell" : null)).ToList();
-        items.Add((Material.Icons.MaterialIconKind.BookPlusMultiple, "Neues Notizbuch …", null));
+        items.Add((MaterialIconKind.BookPlusMultiple, "Neues Notizbuch …", null));
         int pick = await Dialogs.ChooseAsync("Verschieben nach", items);
         if (pick < 0) return;
         string target;
@@ -156,7 +157,7 @@ public sealed partial class MainView
             ItemsSource = versions.Select(v => v.Time.ToString("dddd, dd.MM.yyyy HH:mm", De) + $"  ·  {v.Size / 1024.0:0.0} KB").ToList(),
             MaxHeight = 380,
         };
-        var preview = new Views.MarkdownView(false) { BaseSize = 13.5 };
+        var preview = new MarkdownView(false) { BaseSize = 13.5 };
         var previewBox = new Border { Padding = new Thickness(12), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Child = new ScrollViewer { Content = preview, MaxHeight = 380 } };
         previewBox.Bind(Border.BorderBrushProperty, previewBox.GetResourceObservable("Line"));
         list.SelectionChanged += (_, _) =>
@@ -179,7 +180,7 @@ public sealed partial class MainView
             body = new Grid { ColumnDefinitions = new ColumnDefinitions("280,*"), Children = { list, previewBox } };
         }
         if (await Dialogs.ShowAsync("Versionen von „" + n.DisplayTitle + "“", body,
-                new[] { "Diese Fassung wiederherstellen", "Schließen" }, 1, 1, null, Material.Icons.MaterialIconKind.History, 900, true) != 0) return;
+                new[] { "Diese Fassung wiederherstellen", "Schließen" }, 1, 1, null, MaterialIconKind.History, 900, true) != 0) return;
         if (list.SelectedIndex < 0) return;
         var chosen = NoteHistory.Load(versions[list.SelectedIndex]);
         // A version saved with a different encryption state than the note now has is refused
@@ -200,7 +201,7 @@ public sealed partial class MainView
         var url = new TextBox { Text = sel.StartsWith("http") ? sel : "https://", Watermark = "Adresse" };
         Avalonia.Input.TextInput.TextInputOptions.SetContentType(url, Avalonia.Input.TextInput.TextInputContentType.Url);
         col.Children.Add(text); col.Children.Add(url);
-        if (await Dialogs.ShowAsync("Link einfügen", col, new[] { "Einfügen", "Abbrechen" }, primary: 0, cancel: 1, icon: Material.Icons.MaterialIconKind.Link) != 0) return;
+        if (await Dialogs.ShowAsync("Link einfügen", col, new[] { "Einfügen", "Abbrechen" }, primary: 0, cancel: 1, icon: MaterialIconKind.Link) != 0) return;
         string u = (url.Text ?? "").Trim();
         if (u.Length == 0 || u == "https://") return;
         if (!u.Contains("://") && !u.StartsWith("mailto:")) u = (u.Contains('@') ? "mailto:" : "https://") + u;
@@ -228,7 +229,7 @@ public sealed partial class MainView
         var col = new StackPanel { Spacing = 8 };
         col.Children.Add(search); col.Children.Add(list);
         list.DoubleTapped += (_, _) => Dialogs.AcceptTop();
-        if (await Dialogs.ShowAsync("Verweis auf Notiz", col, new[] { "Einfügen", "Abbrechen" }, primary: 0, cancel: 1, icon: Material.Icons.MaterialIconKind.LinkVariant) != 0) return;
+        if (await Dialogs.ShowAsync("Verweis auf Notiz", col, new[] { "Einfügen", "Abbrechen" }, primary: 0, cancel: 1, icon: MaterialIconKind.LinkVariant) != 0) return;
         // With no row selected, the typed search text becomes the link target, so a note missing
         // from the list can still be referenced.
         string target = list.SelectedItem as string ?? (search.Text ?? "").Trim();

@@ -162,7 +162,7 @@ public sealed partial class MainView : UserControl
         ToolTip.SetTip(loc, $"Notizen-Ordner: {_store.Root}");
         scroll.Children.Add(loc);
         // Turning off horizontal scrolling makes long texts trim or wrap to the sidebar width.
-        root.Children.Add(new ScrollViewer { Content = scroll, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled });
+        root.Children.Add(new ScrollViewer { Content = scroll, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled });
         return root;
     }
 

@@ -70,7 +70,7 @@ public sealed partial class MainView : UserControl
     {
         // Any path with a segment starting with ".verlauf" is ignored, so writes into the history
         // folder never trigger a refresh.
-        if (e.FullPath.Contains(Path.DirectorySeparatorChar + ".verlauf")) return;
+        if (e.FullPath.Contains(Path.DirectorySeparatorChar + NoteHistory.Folder)) return;
         // Watcher events arrive off the UI thread; the timer is only touched on the UI thread.
         // Restarting it on every event debounces a burst of changes into one refresh after the
         // timer interval.
@@ -84,7 +84,7 @@ public sealed partial class MainView : UserControl
     // ---------- Aufgaben ----------
 
     /// <summary>Baut den Aufgaben-Rumpf: Kopfzeile + Eingabe + Aufgabenliste. Die Liste selbst
-    /// (<see cref="ShowTasks"/>) verwaltet nur noch die Inhalte</summary>
+    /// (<see cref="RefreshTasks"/>) verwaltet nur noch die Inhalte</summary>
     private void BuildTasksFrame()
     {
         // Remembers which layout this frame was built for.
@@ -151,7 +151,7 @@ public sealed partial class MainView : UserControl
         {
             Content = new Border { Child = _taskList,
                 Margin = new Thickness(narrow ? 6 : 20, 0, narrow ? 6 : 20, 24) },
-            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
         };
         frame.Children.Add(scroll);
         _tasksPane.Children.Add(frame);

@@ -106,11 +106,11 @@ namespace ViseNotes.App
                 BoxShadow = BoxShadows.Parse("0 10 30 0 #A0000000")
             };
             // Resource bindings let the colours follow theme changes.
-            banner.Bind(Border.BackgroundProperty, (IObservable<object>)banner.GetResourceObservable("Bg2")!);
-            banner.Bind(Border.BorderBrushProperty, (IObservable<object>)banner.GetResourceObservable("Warning")!);
+            banner.Bind(Border.BackgroundProperty, banner.GetResourceObservable("Bg2"));
+            banner.Bind(Border.BorderBrushProperty, banner.GetResourceObservable("Warning"));
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
             var ic = UiKit.Icon(MaterialIconKind.BellAlert, 24);
-            ic.Bind(TemplatedControl.ForegroundProperty, (IObservable<object>)ic.GetResourceObservable("Warning")!);
+            ic.Bind(TemplatedControl.ForegroundProperty, ic.GetResourceObservable("Warning"));
             ic.Margin = new Thickness(0, 0, 12, 0);
             grid.Children.Add(ic);
             var txt = new StackPanel { Spacing = 2 };

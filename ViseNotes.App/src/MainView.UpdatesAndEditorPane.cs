@@ -129,7 +129,7 @@ public sealed partial class MainView : UserControl
 
             // A null result means the installation started without a message to show.
             if (error is not null)
-                await Dialogs.MessageAsync("Update", $"{error}", DialogKind.Info);
+                await Dialogs.MessageAsync("Update", error, DialogKind.Info);
         }
         finally { _updateRunning = false; }
     }
@@ -299,7 +299,7 @@ public sealed partial class MainView : UserControl
             // Resets the column, since split mode put the preview in column 2.
             Grid.SetColumn(_editorScroll, 0);
             Grid.SetColumn(_previewScroll, 0);
-            _content.Children.Add(_mode == EditMode.Edit ? (Control)_editorScroll : _previewScroll);
+            _content.Children.Add(_mode == EditMode.Edit ? _editorScroll : _previewScroll);
             writeColumn.MaxWidth = 900;
             writeColumn.HorizontalAlignment = HorizontalAlignment.Left;
         }

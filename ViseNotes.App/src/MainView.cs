@@ -177,7 +177,7 @@ public sealed partial class MainView : UserControl
             (MaterialIconKind.CalendarToday, "Tagesnotiz", "Notiz für heute öffnen oder anlegen"),
             (MaterialIconKind.FileImportOutline, "Importieren", "Markdown- und Textdateien"),
             (MaterialIconKind.Cog, "Einstellungen", null),
-            (MaterialIconKind.InformationOutline, "Über ViseNotes", Services.UpdateService.DisplayVersion),
+            (MaterialIconKind.InformationOutline, "Über ViseNotes", UpdateService.DisplayVersion),
         };
         var index = await Dialogs.ChooseAsync("Mehr", items);
         // These indices must match the order of the items list above.
@@ -361,21 +361,21 @@ public sealed partial class MainView : UserControl
         // the following week. On a Wednesday, (1 - 3 + 7) % 7 = 5 days.
         var nextMonday = today.AddDays(((int)DayOfWeek.Monday - (int)today.DayOfWeek + 7) % 7 == 0 ? 7 : (((int)DayOfWeek.Monday - (int)today.DayOfWeek + 7) % 7));
         DatePick? quickResult = null;
-        var options = new List<(string, DateTime, bool)>
+        var options = new List<(string Label, DateTime When, bool WithTime)>
         {
             ("In 1 Stunde", DateTime.Now.AddHours(1), true),
             ("Heute 18:00", today.AddHours(18), true),
             ("Morgen 9:00", today.AddDays(1).AddHours(9), true),
             ("Montag 9:00", nextMonday.AddHours(9), true),
-            ("In einer Woche", today.AddDays(7).AddHours(9), requireTime ? true : false),
+            ("In einer Woche", today.AddDays(7).AddHours(9), requireTime),
         };
         // Timed options already in the past are hidden, such as "Heute 18:00" in the evening.
         // Date-only options are always shown.
-        foreach (var opt in options.Where(o => o.Item2 > DateTime.Now || !o.Item3))
+        foreach (var opt in options.Where(o => o.When > DateTime.Now || !o.WithTime))
         {
-            var b = new Button { Content = opt.Item1, Padding = new Thickness(12, 5), CornerRadius = new CornerRadius(14), Margin = new Thickness(0, 0, 6, 6) };
+            var b = new Button { Content = opt.Label, Padding = new Thickness(12, 5), CornerRadius = new CornerRadius(14), Margin = new Thickness(0, 0, 6, 6) };
             b.Classes.Add("ghost");
-            b.Click += delegate { quickResult = new DatePick(opt.Item2, opt.Item3 || requireTime, false); Dialogs.AcceptTop(); };
+            b.Click += delegate { quickResult = new DatePick(opt.When, opt.WithTime || requireTime, false); Dialogs.AcceptTop(); };
             quick.Children.Add(b);
         }
 

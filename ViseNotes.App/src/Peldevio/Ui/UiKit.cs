@@ -77,7 +77,7 @@ public static class UiKit
         var t = new TextBlock { Text = text, TextWrapping = wrap, VerticalAlignment = VerticalAlignment.Center };
         // cls is a space-separated list of style classes. Repeated spaces produce no empty class
         // name.
-        if (cls != null) foreach (var c in cls.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)) t.Classes.Add(c);
+        if (cls != null) foreach (var c in cls.Split(' ', StringSplitOptions.RemoveEmptyEntries)) t.Classes.Add(c);
         if (size.HasValue) t.FontSize = size.Value;
         return t;
     }
@@ -130,7 +130,7 @@ public static class UiKit
     /// <summary>ScrollViewer, der vertikales Rad in horizontales Scrollen umsetzt (Ribbon).</summary>
     public static ScrollViewer HScroll(Control content)
     {
-        var sv = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        var sv = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
         sv.PointerWheelChanged += (_, e) =>
         {
             // Leaving the event unhandled lets the ScrollViewer apply the horizontal delta itself.
@@ -138,7 +138,7 @@ public static class UiKit
             // Vertical wheel movement scrolls the ribbon sideways by 60 pixels per notch, and
             // wheel up scrolls left. From offset 100, Delta.Y 1 gives 40 and Delta.Y -2 gives 220.
             // The left edge is clamped at 0.
-            sv.Offset = new Vector(System.Math.Max(0, sv.Offset.X - e.Delta.Y * 60), 0);
+            sv.Offset = new Vector(Math.Max(0, sv.Offset.X - e.Delta.Y * 60), 0);
             // Marked handled so an enclosing scroller does not also scroll vertically.
             e.Handled = true;
         };

@@ -28,18 +28,15 @@ public class ViseNotesApp : Application
             // palette gives "Firma".
             var stored = Settings.Theme;
             bool unsupported = stored != "Neon" && stored != "Dark";
-            if (unsupported && (stored != "Firma")
-                && ViseNotes.App.Services.CompanyBranding.CompanyPalette() == null)
+            if (unsupported && CompanyBranding.CompanyPalette() == null)
                 return "Neon"; // Firmenerscheinungsbild konnte nicht wiederhergestellt werden
-            if (unsupported && ViseNotes.App.Services.CompanyBranding.CompanyPalette() == null)
-                return "Neon";
             return unsupported ? "Firma" : Settings.Theme;
         }
     }
 
     public static void ApplyTheme()
     {
-        var app = Avalonia.Application.Current;
+        var app = Application.Current;
         if (app == null) return;
         var pal = EffectiveTheme switch
         {
@@ -60,7 +57,7 @@ public class ViseNotesApp : Application
             // Marked handled so the app keeps running. The error goes to stderr and, when a
             // DialogHost instance exists, also to a toast.
             e.Handled = true;
-            System.Console.Error.WriteLine(e.Exception);
+            Console.Error.WriteLine(e.Exception);
             DialogHost.Instance?.Toast("Unerwarteter Fehler: " + e.Exception.Message, 6);
         };
         // Settings and branding must be ready before ApplyTheme, which reads Settings.Theme and

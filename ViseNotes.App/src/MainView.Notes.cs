@@ -235,11 +235,11 @@ public sealed partial class MainView
 
         // Metazeile
         var meta = new WrapPanel { Orientation = Orientation.Horizontal };
-        void AddMeta(string text1, MaterialIconKind? icon, string colorKey)
+        void AddMeta(string label, MaterialIconKind? icon, string colorKey)
         {
             var col = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, Margin = new(0, 0, 9, 0) };
             if (icon is not null) col.Children.Add(UiKit.Icon(icon.Value, 11).With(i => i.Bind(MaterialIcon.ForegroundProperty, i.GetResourceObservable(colorKey))));
-            col.Children.Add(new TextBlock { Text = text1, FontSize = 11.5 }.With(t => t.Bind(TextBlock.ForegroundProperty, t.GetResourceObservable(colorKey))));
+            col.Children.Add(new TextBlock { Text = label, FontSize = 11.5 }.With(t => t.Bind(TextBlock.ForegroundProperty, t.GetResourceObservable(colorKey))));
             meta.Children.Add(col);
         }
         AddMeta(_section == Section.Reminders && n.Reminder is { } r ? r.ToString("ddd dd.MM. HH:mm", CultureInfo.GetCultureInfo("de-DE")) : Relative(n.Updated), _section == Section.Reminders ? MaterialIconKind.BellOutline : null, "TextMute");

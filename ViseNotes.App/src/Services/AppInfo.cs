@@ -6,6 +6,6 @@ public static class AppInfo
     /// <summary>
     /// Keep this the lower-case form of Name; neither changes the other.
     /// </summary>
-    public const string Low   = "visenotes";
+    public const string LowerCaseName = "visenotes";
     public const string Tagline = "Notizen, Checklisten und Aufgaben";
 }

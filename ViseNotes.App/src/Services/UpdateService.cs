@@ -33,7 +33,7 @@ public static class UpdateService
     private static HttpClient CreateClient()
     {
         var c = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-        c.DefaultRequestHeaders.UserAgent.ParseAdd($"{Platform.Current.UpdateEntry}/{UpdateCheck.SplitInformational(InformationalVersion).Item1}");
+        c.DefaultRequestHeaders.UserAgent.ParseAdd($"{Platform.Current.UpdateEntry}/{UpdateCheck.SplitInformational(InformationalVersion).Version}");
         return c;
     }
 

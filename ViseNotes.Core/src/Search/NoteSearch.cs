@@ -20,7 +20,7 @@ public static class NoteSearch
         {
             // A tag filter matches the tag itself or any child: "projekt" matches "projekt/alt".
             // Both sides are folded.
-            var noteTags = Model.NoteStore.TagsOf(n).Select(Fold).ToHashSet();
+            var noteTags = NoteStore.TagsOf(n).Select(Fold).ToHashSet();
             bool tagOk = tagTerms.All(t => noteTags.Any(nt => nt == t || nt.StartsWith(t + "/", StringComparison.Ordinal)));
             if (!tagOk) continue;
             string title = Fold(n.Title);

@@ -54,7 +54,7 @@ public static partial class QuickDate
             else if (mDate.Groups[2].Success)
             {
                 int n = int.Parse(mDate.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
-                due = (mDate.Groups[3].Value).StartsWith("woche", StringComparison.OrdinalIgnoreCase)
+                due = mDate.Groups[3].Value.StartsWith("woche", StringComparison.OrdinalIgnoreCase)
                     ? today.AddDays(7 * n) : today.AddDays(n);
             }
             else if (mDate.Groups[4].Success)
@@ -88,7 +88,7 @@ public static partial class QuickDate
                     // Ein genannter Wochentag zielt immer auf den folgenden; ist er heute,
                     // ist derselbe Tag der nächsten Woche gemeint.
                     if (diff == 0) diff = 7;
-                    due = today.AddDays(diff == 0 ? 0 : diff);
+                    due = today.AddDays(diff);
                 }
             }
             // The matched phrase is removed only when it produced a due date.

@@ -30,10 +30,10 @@ public static partial class TaskScanner
         bool inFence = false;
         for (int i = 0; i < lines.Length; i++)
         {
-            var t0 = lines[i].TrimStart();
+            var trimmed = lines[i].TrimStart();
             // Both fence styles flip the same flag, and task lines inside a fenced block are
             // ignored.
-            if (t0.StartsWith("```") || t0.StartsWith("~~~")) { inFence = !inFence; continue; }
+            if (trimmed.StartsWith("```") || trimmed.StartsWith("~~~")) { inFence = !inFence; continue; }
             if (inFence) continue;
             var m = TaskLine().Match(lines[i]);
             if (!m.Success) continue;
@@ -74,11 +74,11 @@ public static partial class TaskScanner
         if (line < 0 || line >= lines.Length) return body;
         var m = TaskLine().Match(lines[line]);
         if (!m.Success) return body;
-        var now = done ?? (m.Groups[2].Value == " ");
+        var check = done ?? (m.Groups[2].Value == " ");
         // The regex allows only whitespace and a bullet before the checkbox, so the first '[' is
         // the box and idx + 1 is its state character.
         int idx = lines[line].IndexOf('[');
-        lines[line] = lines[line][..(idx + 1)] + (now ? "x" : " ") + lines[line][(idx + 2)..];
+        lines[line] = lines[line][..(idx + 1)] + (check ? "x" : " ") + lines[line][(idx + 2)..];
         return string.Join(nl, lines);
     }
 

@@ -28,8 +28,8 @@ public static class UpdateCheck
         using var doc = JsonDocument.Parse(latestJson);
         // The legacy entry name is tried only when nothing is listed under the current name, e.g.
         // "ViseNotes" falls back to "PeldevioNotes".
-        var programs = FindProgram(doc.RootElement, programName) ?? FindProgram(doc.RootElement, LegacyEntry(programName));
-        if (programs is not { } p)
+        var entry = FindProgram(doc.RootElement, programName) ?? FindProgram(doc.RootElement, LegacyEntry(programName));
+        if (entry is not { } p)
             return null;
 
         var version = Str(p, "version");

@@ -34,12 +34,12 @@ public sealed partial class MainView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Classes = { "dim" },
         });
-        var p1 = new TextBox { PasswordChar = '•', Watermark = "Kennwort (mindestens 6 Zeichen)" };
-        var p2 = new TextBox { PasswordChar = '•', Watermark = "Kennwort wiederholen" };
+        var password = new TextBox { PasswordChar = '•', Watermark = "Kennwort (mindestens 6 Zeichen)" };
+        var repeat = new TextBox { PasswordChar = '•', Watermark = "Kennwort wiederholen" };
         var err = new TextBlock { IsVisible = false, FontSize = 12.5, TextWrapping = TextWrapping.Wrap };
         err.Bind(TextBlock.ForegroundProperty, err.GetResourceObservable("Danger"));
-        body.Children.Add(p1);
-        body.Children.Add(p2);
+        body.Children.Add(password);
+        body.Children.Add(repeat);
         body.Children.Add(err);
         var result = await Dialogs.ShowAsync("Notiz verschlüsseln", body, new[] { "Verschlüsseln", "Abbrechen" }, 0, 1,
             i =>
@@ -49,8 +49,8 @@ public sealed partial class MainView : UserControl
                 if (i != 0) return true;
                 // The length is checked before the match, so a short password reports "zu kurz"
                 // even when both fields differ. A null text counts as empty.
-                var problem = (p1.Text ?? "").Length < 6 ? "Das Kennwort ist zu kurz."
-                    : p1.Text != p2.Text ? "Die Kennwörter stimmen nicht überein." : null;
+                var problem = (password.Text ?? "").Length < 6 ? "Das Kennwort ist zu kurz."
+                    : password.Text != repeat.Text ? "Die Kennwörter stimmen nicht überein." : null;
                 err.Text = problem ?? "";
                 err.IsVisible = problem != null;
                 return problem == null;
@@ -62,11 +62,11 @@ public sealed partial class MainView : UserControl
             // For the open note the editor text is encrypted rather than n.Body, because the
             // editor holds edits that may not be in the model yet.
             string body = n == _current ? (_editor.Text ?? "") : n.Body;
-            n.Body = ViseNotes.Core.Crypto.NoteCrypto.Encrypt(body, p1.Text!);
+            n.Body = ViseNotes.Core.Crypto.NoteCrypto.Encrypt(body, password.Text!);
             n.Encrypted = true;
             // Keeps the password for this session so the note stays unlocked.
             // DecryptPermanentlyAsync can only run with an entry here.
-            _unlocked[n.Id] = p1.Text!;
+            _unlocked[n.Id] = password.Text!;
             _store.Save(n, true);
             // Versionen enthalten Klartext – beim Verschlüsseln verwerfen, sonst bleibt er sichtbar.
             _store.History.Delete(n.Id);

@@ -31,7 +31,7 @@ internal sealed class WindowsPlatform : DesktopPlatform
         }
         catch
         {
-            string roaming = LegacyData.Adopt(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PeldevioNotes"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ViseNotes"));
+            string roaming = LegacyData.Adopt(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), LegacyData.OldName), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ViseNotes"));
             Directory.CreateDirectory(roaming);
             return roaming;
         }

@@ -105,9 +105,8 @@ public sealed partial class MainView : UserControl
         _backlinks.Children.Add(new TextBlock { Text = $"VERWEISE HIERHER · {links.Count}", Classes = { "label" }, Margin = new Thickness(0, 4, 0, 4) });
         foreach (var n in links.Take(20))
         {
-            var target = n;
             var row = UiKit.Row(MaterialIconKind.FileDocumentOutline, n.DisplayTitle,
-                n.Notebook.Length > 0 ? n.Notebook : null, () => OpenNote(target));
+                n.Notebook.Length > 0 ? n.Notebook : null, () => OpenNote(n));
             _backlinks.Children.Add(row);
         }
     }

@@ -162,13 +162,12 @@ public sealed partial class MainView : UserControl
 
         foreach (string tag in n.Tags)
         {
-            string t = tag;
-            row.Children.Add(Chip(MaterialIconKind.Pound, t, "Accent2", null,
+            row.Children.Add(Chip(MaterialIconKind.Pound, tag, "Accent2", null,
                 trashed ? null : "Schlagwort entfernen",
                 trashed ? null : () =>
                 {
                     // The row is rebuilt before saving, so the removed chip disappears at once.
-                    n.Tags.Remove(t);
+                    n.Tags.Remove(tag);
                     MarkDirty();
                     BuildMetaRow();
                     SaveNow();
@@ -215,9 +214,8 @@ public sealed partial class MainView : UserControl
                      ("Überschrift 1", "# "), ("Überschrift 2", "## "), ("Überschrift 3", "### "), ("Normaler Text", ""),
                  })
         {
-            string pre = prefix;
             var item = new MenuItem { Header = label };
-            item.Click += (_, _) => SetHeading(pre);
+            item.Click += (_, _) => SetHeading(prefix);
             headings.Items.Add(item);
         }
         heading.Flyout = headings;

@@ -246,10 +246,9 @@ public sealed partial class MainView : UserControl
         _taskChips.Children.Clear();
         foreach (var (key, label) in new[] { ("offen", "Offen"), ("alle", "Alle"), ("erledigt", "Erledigt") })
         {
-            var k = key;
-            var chip = new ToggleButton { Content = label, IsChecked = _taskFilter == k, Margin = new Thickness(0, 0, 4, 0) };
+            var chip = new ToggleButton { Content = label, IsChecked = _taskFilter == key, Margin = new Thickness(0, 0, 4, 0) };
             chip.Classes.Add("chip");
-            chip.Click += (_, _) => { _taskFilter = k; RefreshTasks(); };
+            chip.Click += (_, _) => { _taskFilter = key; RefreshTasks(); };
             _taskChips.Children.Add(chip);
         }
 

@@ -150,8 +150,7 @@ public sealed partial class MainView : UserControl
                     Content = new TextBlock { Text = $"#{tag}  {count}", FontSize = 12 },
                     IsChecked = _section == Section.Tag && string.Equals(_tag, tag, StringComparison.CurrentCultureIgnoreCase)
                 };
-                var t = tag;
-                chip.Click += (_, _) => SelectTag(t);
+                chip.Click += (_, _) => SelectTag(tag);
                 wrap.Children.Add(chip);
             }
             scroll.Children.Add(wrap);

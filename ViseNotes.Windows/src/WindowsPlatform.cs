@@ -59,8 +59,7 @@ internal sealed class WindowsPlatform : DesktopPlatform
         if (!IsSafeToOpen(url)) return;
         try
         {
-            var p = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-            p?.Dispose();
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
         }
         catch
         {

@@ -178,10 +178,9 @@ namespace ViseNotes.Core.Export
                 for (var c = 0; c < b.Rows[r].Count; c++)
                 {
                     var cell = Inline(b.Rows[r][c], null);
-                    var properties = cell.ParagraphProperties;
                     // Align is read per column and must have at least as many entries as the
                     // widest row. 0 is centre, 1 is right, anything else is left.
-                    properties!.Append(new Justification { Val = b.Align[c] == 0 ? JustificationValues.Center : b.Align[c] == 1 ? JustificationValues.Right : JustificationValues.Left });
+                    cell.ParagraphProperties!.Append(new Justification { Val = b.Align[c] == 0 ? JustificationValues.Center : b.Align[c] == 1 ? JustificationValues.Right : JustificationValues.Left });
                     // The first row is the header: bold text on a shaded cell.
                     if (r == 0)
                     {

@@ -304,8 +304,7 @@ public sealed partial class NoteStore
         Directory.CreateDirectory(dir);
         var path = UniquePath(dir, Path.GetFileNameWithoutExtension(n.FilePath), null);
         // Die Anhänge bleiben, wo sie sind; nur die Wege darauf werden vom Papierkorb aus neu geschrieben.
-        var body = RebaseAttachmentLinks(n.Body, Path.GetDirectoryName(n.FilePath)!, dir);
-        n.Body = body;
+        n.Body = RebaseAttachmentLinks(n.Body, Path.GetDirectoryName(n.FilePath)!, dir);
         File.WriteAllText(path, FrontMatter.Serialize(n), new UTF8Encoding(false));
         File.Delete(n.FilePath);
         _byPath.Remove(n.FilePath);

@@ -21,13 +21,15 @@ public static class UpdateServer
 {
     public static async Task Main(string[] args)
     {
-        var plain = args.Where(a => !a.StartsWith("--")).ToList();
+        // The value after --port is no positional argument, so it is never taken for the commit.
+        int portAt = Array.IndexOf(args, "--port");
+        var plain = args.Where((a, i) => !a.StartsWith("--") && (portAt < 0 || i != portAt + 1)).ToList();
         if (plain.Count < 2)
         {
             Console.Error.WriteLine("Aufruf: UpdateServer <Paketdatei> <Version> [Commit] [--port 8443] [--tamper]");
             Environment.Exit(2);
         }
-        int port = args.SkipWhile(a => a != "--port").Skip(1).Select(int.Parse).FirstOrDefault(8443);
+        int port = portAt >= 0 && portAt + 1 < args.Length ? int.Parse(args[portAt + 1]) : 8443;
         var app = Start(plain[0], plain[1], plain.Count > 2 ? plain[2] : "", port, args.Contains("--tamper"));
         await app.StartAsync();
         Console.WriteLine($"Update-Liste: https://127.0.0.1:{port}/latest.json");

@@ -378,6 +378,7 @@ public sealed partial class MainView : UserControl
         if (ReferenceEquals(n, _current)) SaveNow();
         n.Pinned = !n.Pinned;
         Try("Speichern", () => _store.Save(n));
+        if (ReferenceEquals(n, _current)) RebuildEditorChrome();
     }
 
     private void ToggleArchive(Note n)

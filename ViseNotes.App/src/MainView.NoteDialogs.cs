@@ -195,6 +195,8 @@ public sealed partial class MainView
     // ── sonstige Einfüge-Dialoge & Listen ───────────────────────────
     private async Task InsertLinkAsync()
     {
+        // The editor loses its selection to the dialog, so its range is set again before the insert.
+        int selStart = _editor.SelectionStart, selEnd = _editor.SelectionEnd;
         string sel = _editor.SelectedText ?? "";
         var col = new StackPanel { Spacing = 8 };
         var text = new TextBox { Text = sel, Watermark = "Angezeigter Text" };
@@ -208,6 +210,7 @@ public sealed partial class MainView
         string t = (text.Text ?? "").Trim();
         // With no display text the address becomes an autolink in angle brackets. Otherwise a
         // Markdown link is inserted.
+        _editor.SelectionStart = selStart; _editor.SelectionEnd = selEnd;
         EditorAssist.Insert(_editor, t.Length == 0 ? "<" + u + ">" : $"[{t}]({u})");
         _editor.Focus();
     }

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Raw;
@@ -85,6 +86,12 @@ public sealed class AppTests
     {
         var ui = new Ui(lib => Ui.Seed(lib, "Alt.md", Note("Alt", "weg damit")));
         ui.Click(ui.Card("Alt"));
+        ui.Menu(ui.Card("Alt").GetVisualDescendants().OfType<Border>().First(b => b.ContextMenu != null), "Anheften");
+        Assert.Contains("pinned: true\n", ui.Read("Alt.md"));
+        var pin = ui.All<ToggleButton>().Single(b => ToolTip.GetTip(b) as string == "Lösen");
+        Assert.True(pin.IsChecked);
+        ui.Click(pin);
+        Assert.DoesNotContain("pinned", ui.Read("Alt.md"));
         ui.Menu(ui.Button("Weitere Aktionen"), "In den Papierkorb");
         Assert.True(File.Exists(Path.Combine(ui.Library, ".papierkorb", "Alt.md")));
 
@@ -300,6 +307,15 @@ public sealed class AppTests
         Assert.Equal("## Titel", editor.Text);
         ui.Menu(ui.Button("Überschrift"), "Normaler Text");
         Assert.Equal("Titel", editor.Text);
+
+        ui.Key(PhysicalKey.A, RawInputModifiers.Control);
+        ui.Type("Vorne Seite");
+        ui.Key(PhysicalKey.ArrowLeft, RawInputModifiers.Control | RawInputModifiers.Shift);
+        ui.Click("Link (Strg+K)");
+        ui.Click(ui.All<TextBox>().Single(t => t.Text == "https://"));
+        ui.Type("example.org");
+        ui.Click("Einfügen");
+        Assert.Equal("Vorne [Seite](https://example.org)", editor.Text);
     }
 
     [AvaloniaFact]

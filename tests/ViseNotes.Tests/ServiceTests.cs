@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -139,7 +140,7 @@ public sealed class ServiceTests : IDisposable
         Assert.NotNull(offer);
         Assert.Equal(("99.0.0", 300_000L), (offer!.Version, offer.Size));
 
-        var reports = new List<double>();
+        var reports = new ConcurrentBag<double>();
         var file = await UpdateService.DownloadAsync(offer, new Progress<double>(reports.Add));
         Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(file));
 

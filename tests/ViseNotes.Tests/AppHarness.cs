@@ -103,6 +103,10 @@ internal sealed class Ui
         Pump();
     }
 
+    /// <summary>Chooses an entry of the context menu of the note card with this title.</summary>
+    public void CardMenu(string title, string header) =>
+        Menu(Card(title).GetVisualDescendants().OfType<Border>().First(b => b.ContextMenu != null), header);
+
     public void Type(string text)
     {
         Window.KeyTextInput(text);

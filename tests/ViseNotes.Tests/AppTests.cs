@@ -86,7 +86,7 @@ public sealed class AppTests
     {
         var ui = new Ui(lib => Ui.Seed(lib, "Alt.md", Note("Alt", "weg damit")));
         ui.Click(ui.Card("Alt"));
-        ui.Menu(ui.Card("Alt").GetVisualDescendants().OfType<Border>().First(b => b.ContextMenu != null), "Anheften");
+        ui.CardMenu("Alt", "Anheften");
         Assert.Contains("pinned: true\n", ui.Read("Alt.md"));
         var pin = ui.All<ToggleButton>().Single(b => ToolTip.GetTip(b) as string == "Lösen");
         Assert.True(pin.IsChecked);
@@ -101,7 +101,7 @@ public sealed class AppTests
         Assert.True(File.Exists(Path.Combine(ui.Library, "Alt.md")));
 
         ui.Click("Alle Notizen");
-        ui.Menu(ui.Card("Alt").GetVisualDescendants().OfType<Border>().First(b => b.ContextMenu != null), "In den Papierkorb");
+        ui.CardMenu("Alt", "In den Papierkorb");
         ui.Click("Papierkorb");
         ui.Click("Papierkorb leeren");
         ui.Click("Leeren");
